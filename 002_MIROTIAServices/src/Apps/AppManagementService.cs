@@ -66,7 +66,7 @@ public sealed class AppManagementService : IAppManagementService
     {
         return PowerShellRunner.RunAsync(manager.Equals("winget", StringComparison.OrdinalIgnoreCase)
             ? "winget install Microsoft.DesktopAppInstaller -e --source winget --accept-source-agreements --accept-package-agreements"
-            : "Set-ExecutionPolicy Bypass -Scope Process -Force; [System.Net.ServicePointManager]::SecurityProtocol = [System.Net.ServicePointManager]::SecurityProtocol -bor 3072; iex ((New-Object System.Net.WebClient).DownloadString('https://community.chocolatey.org/install.ps1'))", output: output, ct: ct);
+            : "Set-ExecutionPolicy Bypass -Scope Process -Force; [System.Net.ServicePointManager]::SecurityProtocol = [System.Net.ServicePointManager]::SecurityProtocol -bor 3072; iex ((New-Object System.Net.WebClient).DownloadString('https://community.chocolatey.org/install.ps1'))", lineProgress: output, ct: ct);
     }
 
     /// <summary>
@@ -119,7 +119,7 @@ public sealed class AppManagementService : IAppManagementService
 
         // ConvertTo-Json emits a bare object instead of an array when the pipeline yields exactly
         // one item, so the result is parsed for both shapes below.
-        var (ok, json) = await PowerShellRunner.RunAsync("Get-ItemProperty HKLM:\\Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\* , HKLM:\\Software\\Wow6432Node\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\* | Select-Object DisplayName, Publisher, DisplayVersion, InstallDate, UninstallString, QuietUninstallString, PSChildName | Sort-Object DisplayName | ConvertTo-Json -Depth 4 -Compress", output: null, ct: ct).ConfigureAwait(false);
+        var (ok, json) = await PowerShellRunner.RunAsync("Get-ItemProperty HKLM:\\Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\* , HKLM:\\Software\\Wow6432Node\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\* | Select-Object DisplayName, Publisher, DisplayVersion, InstallDate, UninstallString, QuietUninstallString, PSChildName | Sort-Object DisplayName | ConvertTo-Json -Depth 4 -Compress", lineProgress: null, ct: ct).ConfigureAwait(false);
         if (!ok || string.IsNullOrWhiteSpace(json))
             return Array.Empty<InstalledAppEntry>();
 

@@ -130,7 +130,7 @@ namespace MIROTIA.Services.Licensing
             _hwidProvider = hwidProvider ?? HardwareIdProvider.GetHardwareId;
             _utcNowProvider = utcNowProvider ?? (() => DateTime.UtcNow);
             _embeddedPublicKeyPem = string.IsNullOrWhiteSpace(publicKeyPemOverride)
-                ? LicenseKeyManager.PublicKeyPem
+                ? MirotiaLicenseConstants.PublicKeyPem
                 : publicKeyPemOverride!;
 
             // The service starts in Trial mode until InitializeAndVerifyAsync resolves the real
@@ -138,7 +138,7 @@ namespace MIROTIA.Services.Licensing
             CurrentStatus = new LicenseStatus
             {
                 HardwareId = GetHardwareId(),
-                Mode = LicenseMode.Trial,
+                Mode = LicenseMode.TrialActive,
                 Plan = "TRIAL"
             };
         }
@@ -229,7 +229,7 @@ namespace MIROTIA.Services.Licensing
                 byte[] signature = DecodeBase64Url(base64UrlSignature);
 
                 using var ecdsa = ECDsa.Create();
-                ecdsa.ImportFromPem(string.IsNullOrWhiteSpace(publicKeyPem) ? LicenseKeyManager.PublicKeyPem : publicKeyPem);
+                ecdsa.ImportFromPem(string.IsNullOrWhiteSpace(publicKeyPem) ? MirotiaLicenseConstants.PublicKeyPem : publicKeyPem);
                 // A 64-byte signature is read as raw r||s, which is the P-256 fixed-field size.
                 // Any other length is parsed as DER. This lets both encodings verify.
                 var format = signature.Length == 64
@@ -303,7 +303,7 @@ namespace MIROTIA.Services.Licensing
                 message = "Your license has expired.";
                 status = new LicenseStatus
                 {
-                    Mode = LicenseMode.Expired,
+                    Mode = LicenseMode.LicenseExpired,
                     HardwareId = hwid,
                     Plan = cert.Payload.Plan,
                     MaskedSerial = MaskSerial(cert.Payload.Serial),
@@ -324,7 +324,7 @@ namespace MIROTIA.Services.Licensing
 
             status = new LicenseStatus
             {
-                Mode = LicenseMode.Active,
+                Mode = LicenseMode.LicensedPro,
                 HardwareId = hwid,
                 Plan = string.IsNullOrWhiteSpace(cert.Payload.Plan) ? "ONLINE" : cert.Payload.Plan.ToUpperInvariant(),
                 MaskedSerial = MaskSerial(cert.Payload.Serial),
@@ -580,7 +580,7 @@ namespace MIROTIA.Services.Licensing
 
                             var revokedStatus = new LicenseStatus
                             {
-                                Mode = verified.Revoked ? LicenseMode.Revoked : LicenseMode.Expired,
+                                Mode = verified.Revoked ? LicenseMode.Revoked : LicenseMode.LicenseExpired,
                                 HardwareId = hwid,
                                 Plan = "ONLINE",
                                 MaskedSerial = MaskSerial(wasSerial),
@@ -689,7 +689,7 @@ namespace MIROTIA.Services.Licensing
 
             var trialStatus = new LicenseStatus
             {
-                Mode = isTrial ? LicenseMode.Trial : LicenseMode.TrialExpired,
+                Mode = isTrial ? LicenseMode.TrialActive : LicenseMode.TrialExpired,
                 HardwareId = hwid,
                 Plan = "TRIAL",
                 StartedUtc = vault.TrialStartedUtc,
@@ -723,7 +723,7 @@ namespace MIROTIA.Services.Licensing
             var vault = GetOrCreateVault(hwid, now);
 
             // --- Strict offline certificate activation ---
-            if (userInput.StartsWith(LicenseKeyManager.TokenPrefix, StringComparison.OrdinalIgnoreCase))
+            if (userInput.StartsWith(MirotiaLicenseConstants.TokenPrefix, StringComparison.OrdinalIgnoreCase))
             {
                 if (!TryParseOfflineToken(userInput, hwid, now, out var cert, out var tokenError, _embeddedPublicKeyPem) || cert == null)
                     return new LicenseActivationResult { Success = false, Message = tokenError, Status = CurrentStatus };
@@ -1038,7 +1038,7 @@ namespace MIROTIA.Services.Licensing
 
         private static bool VaultHwidMatchesDevice(string vaultHwid, string deviceHwid)
         {
-            if (vaultHwid == LicenseKeyManager.LegacyWildcardHwid) return true;
+            if (vaultHwid == MirotiaLicenseConstants.LegacyWildcardHwid) return true;
             return string.Equals(vaultHwid, deviceHwid, StringComparison.OrdinalIgnoreCase);
         }
 

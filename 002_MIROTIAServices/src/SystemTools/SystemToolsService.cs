@@ -317,5 +317,5 @@ public sealed class SystemToolsService : ISystemToolsService
     }
 
     public Task<(bool Ok, string Message)> RunPowerShellUtilityAsync(string script, bool inWindow = false, CancellationToken ct = default) =>
-        PowerShellRunner.RunAsync(script, ct: ct, inWindow: inWindow);
+        PowerShellRunner.RunAsync(script, ct: ct, openVisibleWindow: inWindow);
 }

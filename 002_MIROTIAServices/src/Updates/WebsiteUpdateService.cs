@@ -67,7 +67,7 @@ public sealed class WebsiteUpdateService : IUpdateService
         }
     }
 
-    public async Task<(bool success, string filePath, string error)> DownloadUpdateAsync(
+    public async Task<(bool Success, string? InstallerPath, string Message)> DownloadUpdateAsync(
         string downloadUrl,
         string? expectedSha256 = null,
         IProgress<UpdateDownloadProgress>? progress = null,

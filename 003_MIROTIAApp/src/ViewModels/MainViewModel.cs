@@ -616,8 +616,8 @@ public partial class MainViewModel : ObservableObject
     {
         _latestLicenseStatus = status;
         HardwareIdText = string.IsNullOrWhiteSpace(status.HardwareId) ? _licensing.GetHardwareId() : status.HardwareId;
-        IsProLicensed = status.Mode == LicenseMode.Activated;
-        IsTrialActive = status.Mode == LicenseMode.Trial;
+        IsProLicensed = status.Mode == LicenseMode.LicensedPro;
+        IsTrialActive = status.Mode == LicenseMode.TrialActive;
         // This is the lock that NavigateAsync and CloseLicenseModal check. It follows only
         // IsFeatureAccessAllowed, not the mode, so whether any mode still allows access is decided
         // by the license service.
@@ -626,7 +626,7 @@ public partial class MainViewModel : ObservableObject
         // floored at zero.
         TrialDaysRemaining = Math.Max(0, status.DaysRemaining);
 
-        if (status.Mode == LicenseMode.Activated)
+        if (status.Mode == LicenseMode.LicensedPro)
         {
             TrialProgressPercent = 100;
             LicenseBadgeText = status.IsLifetime
@@ -637,7 +637,7 @@ public partial class MainViewModel : ObservableObject
                 ? (IsArabic ? "البرنامج مفعّل مدى الحياة ومربوط بمعرّف جهازك." : "Lifetime PRO license bound securely to your Hardware ID.")
                 : (IsArabic ? $"الترخيص ساري لمدة {status.DaysRemaining} يوم متبقية ({status.MaskedSerial})." : $"Active subscription: {status.DaysRemaining} days remaining ({status.MaskedSerial}).");
         }
-        else if (status.Mode == LicenseMode.Trial)
+        else if (status.Mode == LicenseMode.TrialActive)
         {
             // A 30-day scale with clamping, for example 12 days gives 40%, 45 gives 100 and a
             // negative count gives 0.
@@ -648,7 +648,7 @@ public partial class MainViewModel : ObservableObject
                 ? $"متبقي {status.DaysRemaining} يوم من التجربة المجانية. يمكنك إدخال السيريال في أي وقت."
                 : $"{status.DaysRemaining} days remaining in your free trial. Enter a serial key anytime to activate.";
         }
-        else if (status.Mode == LicenseMode.TamperedClock)
+        else if (status.Mode == LicenseMode.ClockTampered)
         {
             TrialProgressPercent = 0;
             LicenseBadgeText = IsArabic ? "تنبيه وقت النظام" : "Clock Alert";

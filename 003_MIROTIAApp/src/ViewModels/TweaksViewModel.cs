@@ -95,7 +95,7 @@ public partial class TweaksViewModel : ObservableObject
                 ? await _tweaks.ApplyTweakAsync(tweak)
                 : await _tweaks.UnapplyTweakAsync(tweak);
 
-            if (res.Success)
+            if (res.Ok)
             {
                 // State is updated and saved only on success; on failure the checkbox state is
                 // left to the caller and the service message is shown.
@@ -137,7 +137,7 @@ public partial class TweaksViewModel : ObservableObject
             foreach (var tw in GetPendingRecommendedTweaks())
             {
                 var res = await _tweaks.ApplyTweakAsync(tw);
-                if (res.Success)
+                if (res.Ok)
                 {
                     tw.IsApplied = true;
                     ok++;

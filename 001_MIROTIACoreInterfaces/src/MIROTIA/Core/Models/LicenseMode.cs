@@ -23,6 +23,14 @@ public static class MirotiaLicenseConstants
     public const int TrialDays = 30;
     public const string DefaultLicenseServerUrl = "https://license-server.example";
     /// <summary>
+    /// Offline tokens read MIROTIA.PAYLOAD.SIGNATURE.
+    /// </summary>
+    public const string TokenPrefix = "MIROTIA.";
+    /// <summary>
+    /// A signed payload carrying this hardware ID is valid on any PC.
+    /// </summary>
+    public const string LegacyWildcardHwid = "*";
+    /// <summary>
     /// Public key the app uses to check responses signed by the license server.
     /// </summary>
     public const string PublicKeyPem =

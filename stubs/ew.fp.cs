@@ -1,0 +1,80 @@
+// STAND-IN: the program's hidden string table (ew.fp) is not part of these sources. This file is a
+// plain stand-in so SystemToolsService and StorageService compile and run: each method returns its
+// own name (nameof), never the hidden text. It holds no decoder and no plain-text replacement.
+namespace ew;
+
+internal static class fp
+{
+    public static string Bn() => nameof(Bn);
+    public static string CI() => nameof(CI);
+    public static string CM() => nameof(CM);
+    public static string CZ() => nameof(CZ);
+    public static string Ci() => nameof(Ci);
+    public static string Cm() => nameof(Cm);
+    public static string Cq() => nameof(Cq);
+    public static string DR() => nameof(DR);
+    public static string DS() => nameof(DS);
+    public static string DT() => nameof(DT);
+    public static string DU() => nameof(DU);
+    public static string DV() => nameof(DV);
+    public static string DW() => nameof(DW);
+    public static string DX() => nameof(DX);
+    public static string DY() => nameof(DY);
+    public static string DZ() => nameof(DZ);
+    public static string Dq() => nameof(Dq);
+    public static string Dr() => nameof(Dr);
+    public static string Ds() => nameof(Ds);
+    public static string Dt() => nameof(Dt);
+    public static string Du() => nameof(Du);
+    public static string Dv() => nameof(Dv);
+    public static string Dw() => nameof(Dw);
+    public static string Dx() => nameof(Dx);
+    public static string Dy() => nameof(Dy);
+    public static string Dz() => nameof(Dz);
+    public static string M() => nameof(M);
+    public static string N() => nameof(N);
+    public static string Q() => nameof(Q);
+    public static string R() => nameof(R);
+    public static string S() => nameof(S);
+    public static string T() => nameof(T);
+    public static string U() => nameof(U);
+    public static string V() => nameof(V);
+    public static string W() => nameof(W);
+    public static string X() => nameof(X);
+    public static string Y() => nameof(Y);
+    public static string Z() => nameof(Z);
+    public static string aA() => nameof(aA);
+    public static string aa() => nameof(aa);
+    public static string ag() => nameof(ag);
+    public static string ak() => nameof(ak);
+    public static string dA() => nameof(dA);
+    public static string dB() => nameof(dB);
+    public static string dC() => nameof(dC);
+    public static string dD() => nameof(dD);
+    public static string dE() => nameof(dE);
+    public static string dF() => nameof(dF);
+    public static string dG() => nameof(dG);
+    public static string dH() => nameof(dH);
+    public static string dI() => nameof(dI);
+    public static string dJ() => nameof(dJ);
+    public static string da() => nameof(da);
+    public static string db() => nameof(db);
+    public static string dc() => nameof(dc);
+    public static string dd() => nameof(dd);
+    public static string de() => nameof(de);
+    public static string df() => nameof(df);
+    public static string dg() => nameof(dg);
+    public static string dh() => nameof(dh);
+    public static string di() => nameof(di);
+    public static string dj() => nameof(dj);
+    public static string p() => nameof(p);
+    public static string q() => nameof(q);
+    public static string r() => nameof(r);
+    public static string s() => nameof(s);
+    public static string u() => nameof(u);
+    public static string v() => nameof(v);
+    public static string w() => nameof(w);
+    public static string x() => nameof(x);
+    public static string y() => nameof(y);
+    public static string z() => nameof(z);
+}

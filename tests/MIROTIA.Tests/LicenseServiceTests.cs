@@ -1,0 +1,54 @@
+using MIROTIA.Core.Models;
+using MIROTIA.Services.Licensing;
+
+namespace MIROTIA.Tests;
+
+public class LicenseServiceTests
+{
+    private const string Hwid = "AAAA-BBBB-CCCC-DDDD-EEEE-FFFF";
+    private static readonly DateTime Now = new(2026, 12, 1, 12, 0, 0, DateTimeKind.Utc);
+
+    private static LicenseService NewService(TempDir dir, string pem, Func<DateTime>? clock = null) =>
+        new(httpClient: null, customStorageDirectory: dir.Path, customRegistrySubKey: @"SOFTWARE\MIROTIA-Test",
+            hwidProvider: () => Hwid, utcNowProvider: clock ?? (() => Now), publicKeyPemOverride: pem);
+
+    [Fact]
+    public async Task OfflineTokenSignedWithTheKeyActivatesPro()
+    {
+        using var dir = new TempDir();
+        using var tokens = new TestTokens();
+        var service = NewService(dir, tokens.PublicKeyPem);
+
+        var result = await service.ActivateAsync(tokens.Token(TestTokens.Payload(Hwid, Now.AddDays(100))));
+
+        Assert.True(result.Success, result.Message);
+        Assert.Equal(LicenseMode.LicensedPro, service.CurrentStatus.Mode);
+        Assert.True(service.CurrentStatus.IsFeatureAccessAllowed);
+        Assert.Equal(100, service.CurrentStatus.DaysRemaining);
+        Assert.Equal("ABCDE-****-****-WXYZ", service.CurrentStatus.MaskedSerial);
+    }
+
+    [Fact]
+    public async Task OfflineTokensThatDoNotFitAreRefusedWithTheirMessages()
+    {
+        using var dir = new TempDir();
+        using var tokens = new TestTokens();
+        using var otherKey = new TestTokens();
+        var service = NewService(dir, tokens.PublicKeyPem);
+        var before = service.CurrentStatus;
+
+        var cases = new[]
+        {
+            (otherKey.Token(TestTokens.Payload(Hwid, Now.AddDays(10))), "The offline token signature is invalid."),
+            (tokens.Token(TestTokens.Payload("1111-2222-3333-4444-5555-6666", Now.AddDays(10))), "This offline token was issued for a different PC."),
+            (tokens.Token(TestTokens.Payload(Hwid, Now.AddDays(-1))), "This offline token has expired."),
+        };
+        foreach (var (token, message) in cases)
+        {
+            var result = await service.ActivateAsync(token);
+            Assert.False(result.Success);
+            Assert.Equal(message, result.Message);
+            Assert.Same(before, service.CurrentStatus);
+        }
+    }
+}
