@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using MIROTIA.Core.Models;
 using MIROTIA.Services.Licensing;
 
@@ -7,6 +8,8 @@ public class LicenseServiceTests
 {
     private const string Hwid = "AAAA-BBBB-CCCC-DDDD-EEEE-FFFF";
     private static readonly DateTime Now = new(2026, 12, 1, 12, 0, 0, DateTimeKind.Utc);
+    /// <summary>A closed loopback port: the server calls fail at once and the local rules decide.</summary>
+    private const string NoServer = "http://127.0.0.1:9";
 
     private static LicenseService NewService(TempDir dir, string pem, Func<DateTime>? clock = null) =>
         new(httpClient: null, customStorageDirectory: dir.Path, customRegistrySubKey: @"SOFTWARE\MIROTIA-Test",
@@ -42,6 +45,7 @@ public class LicenseServiceTests
             (otherKey.Token(TestTokens.Payload(Hwid, Now.AddDays(10))), "The offline token signature is invalid."),
             (tokens.Token(TestTokens.Payload("1111-2222-3333-4444-5555-6666", Now.AddDays(10))), "This offline token was issued for a different PC."),
             (tokens.Token(TestTokens.Payload(Hwid, Now.AddDays(-1))), "This offline token has expired."),
+            ("MIROTIA.only-two-parts", "Invalid offline token format."),
         };
         foreach (var (token, message) in cases)
         {
@@ -50,5 +54,47 @@ public class LicenseServiceTests
             Assert.Equal(message, result.Message);
             Assert.Same(before, service.CurrentStatus);
         }
+    }
+
+    [Fact]
+    public async Task TrialLastsThirtyDaysAndDeactivationReturnsToItWithoutRestartingIt()
+    {
+        using var dir = new TempDir();
+        using var tokens = new TestTokens();
+        var now = Now;
+        var service = NewService(dir, tokens.PublicKeyPem, () => now);
+
+        var first = await service.InitializeAndVerifyAsync(NoServer);
+        Assert.Equal(LicenseMode.TrialActive, first.Mode);
+        Assert.Equal(30, first.DaysRemaining);
+        Assert.True(first.IsFeatureAccessAllowed);
+
+        now = Now.AddDays(10);
+        Assert.True((await service.ActivateAsync(tokens.Token(TestTokens.Payload(Hwid, Now.AddDays(100))))).Success);
+        Assert.Equal(LicenseMode.LicensedPro, (await service.InitializeAndVerifyAsync(NoServer)).Mode);
+        service.DeactivateLocal();
+        var back = await service.InitializeAndVerifyAsync(NoServer);
+        Assert.Equal(LicenseMode.TrialActive, back.Mode);
+        Assert.Equal(Now, back.StartedUtc);
+        Assert.Equal(20, back.DaysRemaining);
+
+        now = Now.AddDays(31);
+        var expired = await service.InitializeAndVerifyAsync(NoServer);
+        Assert.Equal(LicenseMode.TrialExpired, expired.Mode);
+        Assert.False(expired.IsFeatureAccessAllowed);
+    }
+
+    [Fact]
+    public void SignatureVerifiesInDerAndRawFormOnlyOverTheSignedPayload()
+    {
+        using var tokens = new TestTokens();
+        var payload = TestTokens.Payload(Hwid, Now);
+
+        Assert.True(LicenseService.VerifyCertificateSignature(payload, tokens.Sign(payload, DSASignatureFormat.Rfc3279DerSequence), tokens.PublicKeyPem));
+        var raw = tokens.Sign(payload);
+        Assert.True(LicenseService.VerifyCertificateSignature(payload, raw, tokens.PublicKeyPem));
+
+        payload.Plan = "LIFETIME";
+        Assert.False(LicenseService.VerifyCertificateSignature(payload, raw, tokens.PublicKeyPem));
     }
 }
