@@ -108,10 +108,6 @@ public sealed class DnsService : IDnsService
     {
         const string script =
             DnsTextKeys.N0 +
-            DnsTextKeys.N7 +
-            DnsTextKeys.N8 +
-            DnsTextKeys.N9 +
-            DnsTextKeys.N10 +
             DnsTextKeys.N11 +
             DnsTextKeys.N12 +
             DnsTextKeys.N13;
@@ -119,7 +115,7 @@ public sealed class DnsService : IDnsService
     }
 
     public Task<(bool Ok, string Output)> FlushDnsCacheAsync(CancellationToken ct = default) =>
-        PowerShellRunner.RunAsync(DnsTextKeys.N31, ct: ct);
+        PowerShellRunner.RunAsync(DnsTextKeys.N10, ct: ct);
 
     public async Task<IReadOnlyList<DnsPingResult>> PingPresetsAsync(CancellationToken ct = default)
     {
@@ -128,9 +124,9 @@ public sealed class DnsService : IDnsService
         var presets = new[]
         {
             (provider: DnsTextKeys.N59, server: DnsTextKeys.N17),
-            (provider: DnsTextKeys.N25, server: DnsTextKeys.N34),
+            (provider: DnsTextKeys.N25, server: DnsTextKeys.N28),
             (provider: DnsTextKeys.N14, server: DnsTextKeys.N44),
-            (provider: DnsTextKeys.N60, server: DnsTextKeys.N39),
+            (provider: DnsTextKeys.N60, server: DnsTextKeys.N29),
             (provider: DnsTextKeys.N46, server: DnsTextKeys.N49),
         };
 
@@ -210,18 +206,18 @@ public sealed class DnsService : IDnsService
 /// <summary>DnsService'in dizge sabitleri.</summary>
 internal static class DnsTextKeys
 {
-    public const string N0 = "MirotiaDataIncoming\"; $ErrorActionPreference='SilentlyContinue'\"; ";
+    public const string N0 = "$ErrorActionPreference='SilentlyContinue'; ";
     public const string N1 = "$ad=Get-NetAdapter | Where-Object {$_.Status -eq 'Up' -and $_.InterfaceDescription -notmatch 'Virtual|Hyper-V|TAP|Tunnel|Borland'} | Select-Object -First 1; ";
     public const string N2 = "if($ad){ $dns=(Get-DnsClientServerAddress -InterfaceIndex $ad.ifIndex -AddressFamily IPv4).ServerAddresses; ";
-    public const string N3 = "if($dns){ '{\"adapterName\":\"'+$ad.Name+'\",\"servers\":\"'+(($dns -join ',') -replace '\"','')+'\"}' } } ";
+    public const string N3 = "}; $out=''; ";
     public const string N4 = "$all=Get-NetAdapter | Where-Object { $all -or ($_.Status -eq 'Up' -and $_.InterfaceDescription -notmatch 'Virtual|Hyper-V|TAP|Tunnel|Borland') }; ";
-    public const string N5 = "foreach($a in $all){ $dns=(Get-DnsClientServerAddress -InterfaceIndex $a.ifIndex -AddressFamily IPv4).ServerAddresses; if($dns){ $out+=$a.Name+'|'+($dns -join ',')+\"`n\" } }; Write-Output $out\"";
-    public const string N6 = "CALL powershell.exe -NoProfile -ExecutionPolicy Bypass -Command \"$out='';";
+    public const string N5 = "foreach($a in $all){ $dns=(Get-DnsClientServerAddress -InterfaceIndex $a.ifIndex -AddressFamily IPv4).ServerAddresses; if($dns){ $out+=$a.Name+'|'+($dns -join ',')+\"`n\" } }; ";
+    public const string N6 = "Write-Output $out";
     public const string N7 = ",";
-    public const string N8 = " -ResetServerAddresses\"";
-    public const string N9 = "; Set-DnsClientServerAddress -InterfaceIndex $ad.ifIndex -ServerAddresses ";
-    public const string N10 = "}; Write-Output 'SET'\"";
-    public const string N11 = "CALL powershell.exe -NoProfile -ExecutionPolicy Bypass -Command \"$ad=Get-NetAdapter | Where-Object {$_.Status -eq 'Up' -and $_.InterfaceDescription -notmatch 'Virtual|Hyper-V|TAP|Tunnel|Borland'} | Select-Object -First 1; ";
+    public const string N8 = ", ";
+    public const string N9 = "'";
+    public const string N10 = "Clear-DnsClientCache";
+    public const string N11 = "$ad=Get-NetAdapter | Where-Object {$_.Status -eq 'Up' -and $_.InterfaceDescription -notmatch 'Virtual|Hyper-V|TAP|Tunnel|Borland'} | Select-Object -First 1; ";
     public const string N12 = "if($ad){ Set-DnsClientServerAddress -InterfaceIndex $ad.ifIndex -ResetServerAddresses; Write-Output 'DHCP_RESET' }";
     public const string N13 = "if(-not $all){ $all=Get-NetAdapter | Select-Object -First 10 }; ";
     public const string N14 = "Cloudflare";
@@ -271,9 +267,9 @@ internal static class DnsTextKeys
     public const string N58 = "lookup-test.example";
     public const string N59 = "Cloudflare DNS";
     public const string N60 = "Quad9 (güvenlik)";
-    public const string N61 = "CALL powershell.exe -NoProfile -ExecutionPolicy Bypass -Command \"Resolve-DnsName '";
-    public const string N62 = "' -Server 1.1.1.1 -ErrorAction Stop | Out-Null; $name='";
-    public const string N68 = "CALL powershell.exe -NoProfile -ExecutionPolicy Bypass -Command \"$ad=Get-NetAdapter | Where-Object {$_.Status -eq 'Up' -and $_.InterfaceDescription -notmatch 'Virtual|Hyper-V|TAP|Tunnel|Borland'} | Select-Object -First 1; Set-DnsClientServerAddress -InterfaceIndex $ad.ifIndex -ServerAddresses ";
+    public const string N61 = "Resolve-DnsName '";
+    public const string N62 = "' -ErrorAction Stop";
+    public const string N68 = "$ErrorActionPreference='Stop'; $ad=Get-NetAdapter | Where-Object {$_.Status -eq 'Up' -and $_.InterfaceDescription -notmatch 'Virtual|Hyper-V|TAP|Tunnel|Borland'} | Select-Object -First 1; Set-DnsClientServerAddress -InterfaceIndex $ad.ifIndex -ServerAddresses ";
     public const string N69 = "; Write-Output 'OK|Name=";
     public const string N70 = "; Named DNS sunucuları uygulandı: ";
 }
