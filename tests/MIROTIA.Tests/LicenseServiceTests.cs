@@ -8,7 +8,7 @@ public class LicenseServiceTests
     private const string Hwid = "AAAA-BBBB-CCCC-DDDD-EEEE-FFFF";
     private static readonly DateTime Now = new(2026, 12, 1, 12, 0, 0, DateTimeKind.Utc);
 
-    private static LicenseService NewService(TempDir dir, string pem, Func<DateTime>? clock = null) =>
+    private static LicenseService NewService(TempDir dir, string? pem, Func<DateTime>? clock = null) =>
         new(httpClient: null, customStorageDirectory: dir.Path, customRegistrySubKey: @"SOFTWARE\MIROTIA-Test",
             hwidProvider: () => Hwid, utcNowProvider: clock ?? (() => Now), publicKeyPemOverride: pem);
 
@@ -50,5 +50,36 @@ public class LicenseServiceTests
             Assert.Equal(message, result.Message);
             Assert.Same(before, service.CurrentStatus);
         }
+    }
+
+    [Fact]
+    public async Task VaultIsReadBackByAnotherServiceAndASetBackClockIsCaught()
+    {
+        using var dir = new TempDir();
+        using var server = new StubServer("LicenseServer");
+        await NewService(dir, null).InitializeAndVerifyAsync(server.Url);
+
+        var later = await NewService(dir, null, () => Now.AddDays(10)).InitializeAndVerifyAsync(server.Url);
+        Assert.Equal(LicenseMode.TrialActive, later.Mode);
+        Assert.Equal(Now, later.StartedUtc);
+        Assert.Equal(20, later.DaysRemaining);
+
+        var setBack = await NewService(dir, null, () => Now.AddDays(5)).InitializeAndVerifyAsync(server.Url);
+        Assert.Equal(LicenseMode.ClockTampered, setBack.Mode);
+    }
+
+    [Fact]
+    public async Task SerialIsRefusedByTheLicenseServerAndTheStatusStays()
+    {
+        using var dir = new TempDir();
+        using var server = new StubServer("LicenseServer");
+        var service = NewService(dir, null);
+        var before = service.CurrentStatus;
+
+        var result = await service.ActivateAsync("ABCDE-1234-5678-WXYZ", server.Url);
+
+        Assert.False(result.Success);
+        Assert.Equal("This license server stand-in issues no licenses.", result.Message);
+        Assert.Same(before, service.CurrentStatus);
     }
 }
