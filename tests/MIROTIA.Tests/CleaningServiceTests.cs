@@ -1,3 +1,5 @@
+using MIROTIA.Core.Enums;
+using MIROTIA.Core.Models;
 using MIROTIA.Infrastructure.Database;
 using MIROTIA.Infrastructure.Repositories;
 using MIROTIA.Services.Cleaning;
@@ -11,7 +13,7 @@ public class CleaningServiceTests
     public async Task QuickScanCountsTheTrashAndCleaningItEmptiesIt()
     {
         using var sandbox = new Sandbox();
-        var trash = Path.Combine(sandbox.Path, "Trash");
+        var trash = sandbox.File("data/Trash");
         Directory.CreateDirectory(Path.Combine(trash, "info"));
         Directory.CreateDirectory(Path.Combine(trash, "files"));
         File.WriteAllText(Path.Combine(trash, "info", "old.txt.trashinfo"), "[Trash Info]\nPath=/old.txt\nDeletionDate=2026-12-01T08:00:00\n");
@@ -27,5 +29,68 @@ public class CleaningServiceTests
         Assert.Equal(1, summary.RemovedFilesCount);
         Assert.Equal(1000, summary.FreedBytes);
         Assert.Empty(Directory.EnumerateFiles(trash, "*", SearchOption.AllDirectories));
+    }
+
+    [Fact]
+    public async Task QuickAndDeepScansCountAndSizeEachCategory()
+    {
+        using var sandbox = new Sandbox();
+        Put(sandbox.File("tmp/a.tmp"), 100);
+        Put(sandbox.File("tmp/sub/b.log"), 200);
+        Put(sandbox.File("data/Microsoft/Windows/Explorer/thumbcache_96.db"), 300);
+        Put(sandbox.File("data/Microsoft/Windows/Explorer/notes.txt"), 50);
+        Put(sandbox.File("data/Microsoft/Edge/User Data/Default/Cache/Cache_Data/f_000001"), 400);
+        var service = new CleaningService(new SqliteHistoryService(new SqliteDatabase(sandbox.File("history.db"))));
+        var reports = new List<ScanProgressReport>();
+
+        var quick = (await service.ScanAsync(false, new SyncProgress<ScanProgressReport>(reports))).ToDictionary(c => c.Id);
+        var deep = (await service.ScanAsync(true)).ToDictionary(c => c.Id);
+
+        Assert.Equal((2L, 300L), (quick["UserTp"].FileCount, quick["UserTp"].EstimatedBytes));
+        Assert.Equal((1L, 300L), (quick["ExplCache"].FileCount, quick["ExplCache"].EstimatedBytes));
+        Assert.All(quick.Values, c => Assert.Equal(c.Safety == SafetyLevel.Safe, c.IsSelected));
+        Assert.False(quick["Recycle"].IsSelected);
+        Assert.Equal(100, reports[^1].PercentComplete);
+        Assert.DoesNotContain("EdgeCache", quick.Keys);
+        Assert.Equal((1L, 400L), (deep["EdgeCache"].FileCount, deep["EdgeCache"].EstimatedBytes));
+        Assert.Contains("ChromeCache", deep.Keys);
+    }
+
+    [Fact]
+    public async Task CleanDeletesOnlySelectedFilesInsideTheAllowedRootsAndRecordsTheRun()
+    {
+        using var sandbox = new Sandbox();
+        Put(sandbox.File("tmp/a.tmp"), 100);
+        Put(sandbox.File("tmp/sub/b.log"), 200);
+        Put(sandbox.File("data/Microsoft/Windows/Explorer/thumbcache_96.db"), 300);
+        var outside = sandbox.File("home/keep.txt");
+        Put(outside, 10);
+        var history = new SqliteHistoryService(new SqliteDatabase(sandbox.File("history.db")));
+        var service = new CleaningService(history);
+        var categories = await service.ScanAsync(false);
+        var temp = categories.Single(c => c.Id == "UserTp");
+        temp.DiscoveredFiles.Add(outside);
+        categories.Single(c => c.Id == "ExplCache").IsSelected = false;
+
+        var summary = await service.CleanAsync(categories);
+
+        Assert.Equal((2L, 1L, 300L), (summary.RemovedFilesCount, summary.SkippedFilesCount, summary.FreedBytes));
+        Assert.False(File.Exists(sandbox.File("tmp/a.tmp")) || File.Exists(sandbox.File("tmp/sub/b.log")));
+        Assert.True(File.Exists(outside) && File.Exists(sandbox.File("data/Microsoft/Windows/Explorer/thumbcache_96.db")));
+        var record = Assert.Single(await history.GetCleaningHistoryAsync());
+        Assert.Equal((2L, 300L), (record.FilesRemoved, record.SpaceRecoveredBytes));
+        Assert.DoesNotContain("ExplCache", record.Categories);
+    }
+
+    private static void Put(string path, int size)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllBytes(path, new byte[size]);
+    }
+
+    /// <summary>Progress that records synchronously, so every report is in when the call returns.</summary>
+    private sealed class SyncProgress<T>(List<T> reports) : IProgress<T>
+    {
+        public void Report(T value) => reports.Add(value);
     }
 }

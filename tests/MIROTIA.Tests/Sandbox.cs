@@ -7,19 +7,20 @@ namespace MIROTIA.Tests;
 public class SandboxCollection;
 
 /// <summary>
-/// Points TMPDIR, HOME and XDG_DATA_HOME at a folder of the test's own (so the scanned temp folder,
-/// the desktop trash and the user's certificate store are its), and restores them on dispose.
+/// Points TMPDIR, HOME and XDG_DATA_HOME at the tmp, home and data folders of a folder of the test's
+/// own (so the scanned temp folder, LocalApplicationData with its caches, the desktop trash and the
+/// user's certificate store are its), and restores them on dispose.
 /// </summary>
 internal sealed class Sandbox : IDisposable
 {
-    private static readonly string[] Variables = ["TMPDIR", "HOME", "XDG_DATA_HOME"];
+    private static readonly (string Variable, string Folder)[] Variables = [("TMPDIR", "tmp"), ("HOME", "home"), ("XDG_DATA_HOME", "data")];
     private readonly TempDir _dir = new();
-    private readonly Dictionary<string, string?> _saved = Variables.ToDictionary(v => v, Environment.GetEnvironmentVariable);
+    private readonly Dictionary<string, string?> _saved = Variables.ToDictionary(v => v.Variable, v => Environment.GetEnvironmentVariable(v.Variable));
 
     public Sandbox()
     {
-        foreach (var variable in Variables)
-            Set(variable, _dir.Path);
+        foreach (var (variable, folder) in Variables)
+            Set(variable, Directory.CreateDirectory(_dir.File(folder)).FullName);
     }
 
     public string Path => _dir.Path;
