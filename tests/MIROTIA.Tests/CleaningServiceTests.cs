@@ -35,9 +35,7 @@ public class CleaningServiceTests
     public async Task QuickAndDeepScansCountAndSizeEachCategory()
     {
         using var sandbox = new Sandbox();
-        Put(sandbox.File("tmp/a.tmp"), 100);
-        Put(sandbox.File("tmp/sub/b.log"), 200);
-        Put(sandbox.File("data/Microsoft/Windows/Explorer/thumbcache_96.db"), 300);
+        PutTempAndExplorerJunk(sandbox);
         Put(sandbox.File("data/Microsoft/Windows/Explorer/notes.txt"), 50);
         Put(sandbox.File("data/Microsoft/Edge/User Data/Default/Cache/Cache_Data/f_000001"), 400);
         var service = new CleaningService(new SqliteHistoryService(new SqliteDatabase(sandbox.File("history.db"))));
@@ -60,9 +58,7 @@ public class CleaningServiceTests
     public async Task CleanDeletesOnlySelectedFilesInsideTheAllowedRootsAndRecordsTheRun()
     {
         using var sandbox = new Sandbox();
-        Put(sandbox.File("tmp/a.tmp"), 100);
-        Put(sandbox.File("tmp/sub/b.log"), 200);
-        Put(sandbox.File("data/Microsoft/Windows/Explorer/thumbcache_96.db"), 300);
+        PutTempAndExplorerJunk(sandbox);
         var outside = sandbox.File("home/keep.txt");
         Put(outside, 10);
         var history = new SqliteHistoryService(new SqliteDatabase(sandbox.File("history.db")));
@@ -82,15 +78,22 @@ public class CleaningServiceTests
         Assert.DoesNotContain("ExplCache", record.Categories);
     }
 
+    private static void PutTempAndExplorerJunk(Sandbox sandbox)
+    {
+        Put(sandbox.File("tmp/a.tmp"), 100);
+        Put(sandbox.File("tmp/sub/b.log"), 200);
+        Put(sandbox.File("data/Microsoft/Windows/Explorer/thumbcache_96.db"), 300);
+    }
+
     private static void Put(string path, int size)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         File.WriteAllBytes(path, new byte[size]);
     }
+}
 
-    /// <summary>Progress that records synchronously, so every report is in when the call returns.</summary>
-    private sealed class SyncProgress<T>(List<T> reports) : IProgress<T>
-    {
-        public void Report(T value) => reports.Add(value);
-    }
+/// <summary>Progress that records synchronously, so every report is in when the call returns.</summary>
+internal sealed class SyncProgress<T>(List<T> reports) : IProgress<T>
+{
+    public void Report(T value) => reports.Add(value);
 }

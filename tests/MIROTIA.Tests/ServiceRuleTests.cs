@@ -64,7 +64,7 @@ public class ServiceRuleTests
     {
         var apps = new AppManagementService();
         var log = new List<string>();
-        var progress = new SyncProgress(log);
+        var progress = new SyncProgress<string>(log);
 
         Assert.False(await apps.RunCatalogBatchAsync("install", ["Bad;Id"], "winget", progress));
         var (removed, failed, _) = await apps.UninstallInstalledAppsAsync(
@@ -124,11 +124,5 @@ public class ServiceRuleTests
 
         Assert.Matches(new Regex("^[0-9A-F]{4}(-[0-9A-F]{4}){5}$"), id);
         Assert.Equal(id, HardwareIdProvider.ComputeHardwareId());
-    }
-
-    /// <summary>Progress that records synchronously, so the log is complete when the call returns.</summary>
-    private sealed class SyncProgress(List<string> log) : IProgress<string>
-    {
-        public void Report(string value) => log.Add(value);
     }
 }
