@@ -87,11 +87,11 @@ public partial class DebloatViewModel : ObservableObject
         try
         {
             var (ok, fail, summary) = await _apps.UninstallInstalledAppsAsync(selected, progress);
-            StatusText = summary;
-            // The reload flips IsLoading off in its own finally before this method's finally runs
-            // again. Its IsLoading guard would also drop the reload if a load were already
-            // running.
+            // IsLoading is cleared first, or the reload's own guard would drop it; the summary is
+            // set after the reload so its count text does not replace it.
+            IsLoading = false;
             await LoadInternalAsync(forceReload: true);
+            StatusText = summary;
         }
         finally
         {

@@ -101,8 +101,8 @@ public partial class DnsViewModel : ObservableObject
         try
         {
             var (success, output) = await _dns.FlushDnsCacheAsync();
-            // The status text is set regardless of success; the service output goes to the log.
-            StatusMessage = "DNS cache flushed.";
+            // The status text follows the result; the service output goes to the log.
+            StatusMessage = success ? "DNS cache flushed." : "DNS cache flush failed.";
             OutputLog = output;
         }
         finally { IsBusy = false; }

@@ -33,11 +33,11 @@ public partial class HistoryViewModel : ObservableObject
         // range can only thin them further.
         var items = await _history.GetCleaningHistoryAsync(SearchQuery, 200);
 
-        // Today uses midnight UTC, while the 7 and 30 day options subtract days from the current
-        // moment, so they cut off at the current time of day.
+        // Today starts at local midnight (in UTC, as the records are stored), while the 7 and 30
+        // day options subtract days from the current moment, so they cut off at the current time of day.
         var cutoff = DateFilterIndex switch
         {
-            1 => DateTime.UtcNow.Date,
+            1 => DateTime.Today.ToUniversalTime(),
             2 => DateTime.UtcNow.AddDays(-7),
             3 => DateTime.UtcNow.AddDays(-30),
             _ => (DateTime?)null

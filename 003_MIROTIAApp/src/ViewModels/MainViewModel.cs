@@ -409,8 +409,14 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand]
     private async Task StartQuickScanFromHomeAsync()
     {
-        // Sets the page directly rather than navigating, so the license lock check and page-load
-        // logic are bypassed here.
+        // Sets the page directly rather than navigating, so the page-load logic is skipped; the
+        // license lock is enforced as in NavigateAsync.
+        if (IsMandatoryLicenseLock)
+        {
+            IsLicenseModalOpen = true;
+            return;
+        }
+
         CurrentPage = AppPage.QuickClean;
         ScanAndCleaner.IsDeepScanMode = false;
         await ScanAndCleaner.RunScanAsync(false);
@@ -441,6 +447,7 @@ public partial class MainViewModel : ObservableObject
         // settings event.
         OnSnapshot(_hardware.CurrentSnapshot);
         ScanAndCleaner.RefreshLocalizedCategories();
+        ApplyLicenseStatus(_latestLicenseStatus ?? _licensing.CurrentStatus);
         await Dashboard.RefreshAsync();
     }
 

@@ -94,10 +94,10 @@ public partial class RestoreBackupViewModel : ObservableObject
         try
         {
             var (_, msg) = await _tools.DeleteAllRestorePointsAsync();
-            StatusMessage = msg;
             // The list is refreshed even when deletion fails, so the view shows whatever points
-            // remain.
+            // remain; the deletion message is set afterwards so the count text does not replace it.
             await RefreshAsync();
+            StatusMessage = msg;
         }
         finally
         {

@@ -124,11 +124,13 @@ public partial class SettingsViewModel : ObservableObject
     private async Task ResetAsync()
     {
         await _settings.ResetToDefaultsAsync();
-        // Reloading after the reset makes the bound fields show the restored defaults; theme and
-        // language are then applied from those defaults.
+        // Reloading after the reset makes the bound fields show the restored defaults; startup,
+        // theme, language and interval are then applied from those defaults, as on save.
         ReloadFromCurrent();
+        _tools.SetStartWithWindows(_settings.Current.StartWithWindows, Environment.ProcessPath ?? string.Empty);
         ThemeAndLocalizationManager.ApplyTheme(_settings.Current.Theme);
         ThemeAndLocalizationManager.ApplyLanguage(_settings.Current.Language);
+        _hardware.UpdateInterval(_settings.Current.FloatingMonitorIntervalMs);
         SaveFeedback = _settings.Current.Language == AppLanguage.Arabic ? "تمت استعادة الإعدادات الافتراضية." : "Restored defaults.";
     }
 

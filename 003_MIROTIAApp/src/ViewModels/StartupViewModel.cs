@@ -62,12 +62,13 @@ public partial class StartupViewModel : ObservableObject
     public async Task ToggleEntryAsync(StartupAppEntry entry, bool targetEnabled)
     {
         bool ok = await _startup.SetStartupEnabledAsync(entry, targetEnabled);
+        // Reloading after every toggle, successful or not, makes the list show the state the
+        // service reports; the toggle's message is set afterwards so the count text does not
+        // replace it.
+        await RefreshAsync();
         StatusMessage = ok
             ? $"{entry.Name} {(targetEnabled ? "enabled" : "disabled")}."
             : $"Cannot toggle {entry.Name} (system-wide HKLM or shortcut requires manual elevation).";
-        // Reloading after every toggle, successful or not, makes the list show the state the
-        // service reports.
-        await RefreshAsync();
     }
 
     /// <summary>
