@@ -10,7 +10,7 @@ namespace MIROTIA.Tests;
 public class CleaningServiceTests
 {
     [Fact]
-    public async Task QuickScanCountsTheTrashAndCleaningItEmptiesIt()
+    public async Task QuickScanCountsTheTrashAndCleaningItEmptiesItEvenWhenCancelledAtThatStep()
     {
         using var sandbox = new Sandbox();
         var trash = sandbox.File("data/Trash");
@@ -18,17 +18,23 @@ public class CleaningServiceTests
         Directory.CreateDirectory(Path.Combine(trash, "files"));
         File.WriteAllText(Path.Combine(trash, "info", "old.txt.trashinfo"), "[Trash Info]\nPath=/old.txt\nDeletionDate=2026-12-01T08:00:00\n");
         File.WriteAllBytes(Path.Combine(trash, "files", "old.txt"), new byte[1000]);
-        var service = new CleaningService(new SqliteHistoryService(new SqliteDatabase(sandbox.File("history.db"))));
+        var history = new SqliteHistoryService(new SqliteDatabase(sandbox.File("history.db")));
+        var service = new CleaningService(history);
 
-        var recycle = Assert.Single(await service.ScanAsync(false), c => c.Id == "Recycle");
+        var categories = await service.ScanAsync(false);
+        var recycle = Assert.Single(categories, c => c.Id == "Recycle");
         Assert.Equal(1, recycle.FileCount);
         Assert.Equal(1000, recycle.EstimatedBytes);
 
+        // Cancel lands while the bin step reports, before its work starts: the bin is still
+        // emptied, the next category is not cleaned, and the run is recorded as cancelled.
         recycle.IsSelected = true;
-        var summary = await service.CleanAsync([recycle]);
-        Assert.Equal(1, summary.RemovedFilesCount);
-        Assert.Equal(1000, summary.FreedBytes);
+        using var cts = new CancellationTokenSource();
+        var summary = await service.CleanAsync([recycle, categories.Single(c => c.Id == "UserTp")],
+            new SyncProgress<CleanProgressReport>(_ => cts.Cancel()), cts.Token);
+        Assert.Equal((true, 1L, 1000L), (summary.Cancelled, summary.RemovedFilesCount, summary.FreedBytes));
         Assert.Empty(Directory.EnumerateFiles(trash, "*", SearchOption.AllDirectories));
+        Assert.Equal("Cancelled", Assert.Single(await history.GetCleaningHistoryAsync()).FinalStatus);
     }
 
     [Fact]
@@ -41,7 +47,7 @@ public class CleaningServiceTests
         var service = new CleaningService(new SqliteHistoryService(new SqliteDatabase(sandbox.File("history.db"))));
         var reports = new List<ScanProgressReport>();
 
-        var quick = (await service.ScanAsync(false, new SyncProgress<ScanProgressReport>(reports))).ToDictionary(c => c.Id);
+        var quick = (await service.ScanAsync(false, new SyncProgress<ScanProgressReport>(reports.Add))).ToDictionary(c => c.Id);
         var deep = (await service.ScanAsync(true)).ToDictionary(c => c.Id);
 
         Assert.Equal((2L, 300L), (quick["UserTp"].FileCount, quick["UserTp"].EstimatedBytes));
@@ -92,8 +98,8 @@ public class CleaningServiceTests
     }
 }
 
-/// <summary>Progress that records synchronously, so every report is in when the call returns.</summary>
-internal sealed class SyncProgress<T>(List<T> reports) : IProgress<T>
+/// <summary>Progress that reports synchronously, so every report is handled when the call returns.</summary>
+internal sealed class SyncProgress<T>(Action<T> report) : IProgress<T>
 {
-    public void Report(T value) => reports.Add(value);
+    public void Report(T value) => report(value);
 }

@@ -15,6 +15,10 @@ public class DnsServiceTests
         Assert.Equal((false, "Geçersiz DNS ön ayarı"), await dns.ApplyPresetAsync("no-such-preset"));
         Assert.Equal((false, "Geçersiz DNS sunucusu (birincil). Aralarında boşluk olmayan IPv4 olmalı, örn. 1.1.1.1"),
             await dns.ApplyCustomDnsAsync("1.1.1.256", "8.8.8.8"));
+        Assert.Equal((false, "Geçersiz DNS sunucusu (birincil). Aralarında boşluk olmayan IPv4 olmalı, örn. 1.1.1.1"),
+            await dns.ApplyCustomDnsAsync("8.8.8", "8.8.8.8"));
+        Assert.Equal((false, "Geçersiz DNS sunucusu (ikincil). Aralarında boşluk olmayan IPv4 olmalı, örn. 8.8.8.8"),
+            await dns.ApplyCustomDnsAsync("1.1.1.1", "1"));
         Assert.Equal((false, "Geçersiz DNS sunucusu (ikincil). Aralarında boşluk olmayan IPv4 olmalı, örn. 8.8.8.8"),
             await dns.ApplyCustomDnsAsync("1.1.1.1", "2001:db8::1"));
     }

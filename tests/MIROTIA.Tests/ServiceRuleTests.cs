@@ -64,7 +64,7 @@ public class ServiceRuleTests
     {
         var apps = new AppManagementService();
         var log = new List<string>();
-        var progress = new SyncProgress<string>(log);
+        var progress = new SyncProgress<string>(log.Add);
 
         Assert.False(await apps.RunCatalogBatchAsync("install", ["Bad;Id"], "winget", progress));
         var (removed, failed, _) = await apps.UninstallInstalledAppsAsync(

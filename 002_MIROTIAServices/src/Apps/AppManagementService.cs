@@ -1,5 +1,6 @@
 using System.IO;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using MIROTIA.Core.Interfaces;
 using MIROTIA.Core.Models;
 using MIROTIA.Services.Common;
@@ -53,12 +54,10 @@ public sealed class AppManagementService : IAppManagementService
 
     public async Task<bool> IsPackageManagerInstalledAsync(string manager, CancellationToken ct = default)
     {
-        // The winget check only looks for winget.exe relative to the current working directory.
-        if (manager.Equals("winget", StringComparison.OrdinalIgnoreCase))
-            return File.Exists("winget.exe");
-        // Get-Command with SilentlyContinue; the result depends on how PowerShellRunner reports
-        // success when choco is absent.
-        var (ok, _) = await PowerShellRunner.RunAsync("Get-Command choco -ErrorAction SilentlyContinue", null, false, ct).ConfigureAwait(false);
+        // Both managers are looked up on PATH with Get-Command; the script exits 1 when the
+        // command is missing, so PowerShellRunner reports failure.
+        var name = manager.Equals("winget", StringComparison.OrdinalIgnoreCase) ? "winget" : "choco";
+        var (ok, _) = await PowerShellRunner.RunAsync($"if (-not (Get-Command {name} -ErrorAction SilentlyContinue)) {{ exit 1 }}", null, false, ct).ConfigureAwait(false);
         return ok;
     }
 
@@ -93,14 +92,16 @@ public sealed class AppManagementService : IAppManagementService
             var command = source.Equals("winget", StringComparison.OrdinalIgnoreCase)
                 ? (isUninstall ? $"winget uninstall --id {safeId} -e --accept-source-agreements" : $"winget install --id {safeId} -e --accept-source-agreements")
                 : (isUninstall ? $"choco uninstall {safeId} -y" : $"choco install {safeId} -y");
-            var (ok, result) = await PowerShellRunner.RunAsync(command, output, false, ct).ConfigureAwait(false);
+            // A missing winget/choco exits 1 and the manager's own exit code is passed back, so a
+            // failed command is not reported as success.
+            var (ok, result) = await PowerShellRunner.RunAsync($"try {{ {command} }} catch {{ exit 1 }}; exit $LASTEXITCODE", output, false, ct).ConfigureAwait(false);
             // A package that is already present counts as success even when the command reports
             // failure, so re-running a batch does not mark existing installs as failed.
             if (ok || result.Contains("already installed", StringComparison.OrdinalIgnoreCase))
                 output?.Report($"[OK] {safeId}");
             else
             {
-                output?.Report($"[FAILED] {safeId}] {result}");
+                output?.Report($"[FAILED] {safeId} {result}");
                 overallSuccess = false;
             }
         }
@@ -117,9 +118,10 @@ public sealed class AppManagementService : IAppManagementService
         if (!forceReload && _installedCache is not null)
             return _installedCache;
 
-        // ConvertTo-Json emits a bare object instead of an array when the pipeline yields exactly
-        // one item, so the result is parsed for both shapes below.
-        var (ok, json) = await PowerShellRunner.RunAsync("Get-ItemProperty HKLM:\\Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\* , HKLM:\\Software\\Wow6432Node\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\* | Select-Object DisplayName, Publisher, DisplayVersion, InstallDate, UninstallString, QuietUninstallString, PSChildName | Sort-Object DisplayName | ConvertTo-Json -Depth 4 -Compress", lineProgress: null, ct: ct).ConfigureAwait(false);
+        // Registry Uninstall entries and the user's Store (Appx) packages form one list. ConvertTo-Json
+        // emits a bare object instead of an array when the pipeline yields exactly one item, so the
+        // result is parsed for both shapes below.
+        var (ok, json) = await PowerShellRunner.RunAsync("& { Get-ItemProperty HKLM:\\Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\* , HKLM:\\Software\\Wow6432Node\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\* | Select-Object DisplayName, Publisher, DisplayVersion, InstallDate, UninstallString, QuietUninstallString, PSChildName; Get-AppxPackage | Select-Object @{n='DisplayName';e={$_.Name}}, Publisher, @{n='DisplayVersion';e={$_.Version}}, @{n='PSChildName';e={$_.PackageFullName}}, @{n='IsStoreApp';e={$true}} } | Sort-Object DisplayName | ConvertTo-Json -Depth 4 -Compress", lineProgress: null, ct: ct).ConfigureAwait(false);
         if (!ok || string.IsNullOrWhiteSpace(json))
             return Array.Empty<InstalledAppEntry>();
 
@@ -181,12 +183,13 @@ public sealed class AppManagementService : IAppManagementService
                 {
                     var cleanUninstall = rawUninstall.Replace("\"", "");
                     // Commands containing msiexec run through Start-Process with -Wait -PassThru
-                    // so the installer's exit code becomes the PowerShell exit code; other
-                    // commands run in a child PowerShell with double quotes turned into single
-                    // quotes so the command stays inside the outer quoted argument list.
+                    // and only the arguments after the msiexec executable, so the installer's exit
+                    // code becomes the PowerShell exit code; other commands run with the call
+                    // operator, double quotes turned into single quotes, piped so PowerShell waits
+                    // for GUI uninstallers, and a missing executable exits 1.
                     var command = rawUninstall.Contains("msiexec", StringComparison.OrdinalIgnoreCase)
-                        ? $"$p = Start-Process msiexec.exe -ArgumentList \"{cleanUninstall}\" -Wait -PassThru -NoNewWindow; exit $p.ExitCode"
-                        : $"Start-Process powershell.exe -Wait -NoNewWindow -ArgumentList \"-WindowStyle Hidden -NoProfile -ExecutionPolicy Bypass -Command {rawUninstall.Replace("\"", "'")}\"";
+                        ? $"$p = Start-Process msiexec.exe -ArgumentList \"{Regex.Replace(cleanUninstall, @"^.*?msiexec(\.exe)?\s*", "", RegexOptions.IgnoreCase)}\" -Wait -PassThru -NoNewWindow; exit $p.ExitCode"
+                        : $"try {{ & {rawUninstall.Replace("\"", "'")} | Out-Null }} catch {{ exit 1 }}; exit $LASTEXITCODE";
                     var (nativeOk, _) = await PowerShellRunner.RunAsync(command, null, false, ct).ConfigureAwait(false);
                     success = nativeOk;
                 }

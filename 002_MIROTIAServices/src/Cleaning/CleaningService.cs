@@ -136,14 +136,16 @@ public sealed class CleaningService : ICleaningService
             {
                 progress?.Report(new CleanProgressReport
                 {
-                    CurrentOperation = "Γίνεται άδειασμα του Κάδου Ανακύκλωσης...",
+                    CurrentOperation = "Emptying the Recycle Bin...",
                     CurrentCategory = cat.NameKey,
                     FilesProcessed = filesProcessed,
                     TotalFiles = Math.Max(1L, totalFilesToProcessCount),
                     BytesFreedSoFar = bytesFreed
                 });
 
-                var (success, freedBytes) = await Task.Run(() => CleaningService.EmptyRecycleBin(cat.EstimatedBytes), ct);
+                // No token goes to this Task.Run, so a cancel landing here does not throw; the
+                // next category's check records it.
+                var (success, freedBytes) = await Task.Run(() => CleaningService.EmptyRecycleBin(cat.EstimatedBytes));
                 // An already-empty bin counts as success but credits no bytes.
                 if (success)
                 {

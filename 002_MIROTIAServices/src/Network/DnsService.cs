@@ -106,8 +106,9 @@ public sealed class DnsService : IDnsService
 
     public async Task<(bool Ok, string Output)> ResetDnsAsync(CancellationToken ct = default)
     {
+        // Runs under 'Stop' as the apply scripts do, so a refused reset fails the script.
         const string script =
-            DnsTextKeys.N0 +
+            DnsTextKeys.N63 +
             DnsTextKeys.N11 +
             DnsTextKeys.N12 +
             DnsTextKeys.N13;
@@ -115,7 +116,7 @@ public sealed class DnsService : IDnsService
     }
 
     public Task<(bool Ok, string Output)> FlushDnsCacheAsync(CancellationToken ct = default) =>
-        PowerShellRunner.RunAsync(DnsTextKeys.N10, ct: ct);
+        PowerShellRunner.RunAsync(DnsTextKeys.N63 + DnsTextKeys.N10, ct: ct);
 
     public async Task<IReadOnlyList<DnsPingResult>> PingPresetsAsync(CancellationToken ct = default)
     {
@@ -196,10 +197,11 @@ public sealed class DnsService : IDnsService
     private static bool TryNormalizeIPv4(string? input, out string normalized)
     {
         normalized = (input ?? string.Empty).Trim();
-        // IPv6 addresses are rejected even when they parse. The trimmed input text is returned as
-        // given, not the parsed address re-formatted.
+        // IPv6 addresses are rejected even when they parse, and so is text that is not exactly the
+        // dotted address it parses to (such as "8.8.8", "1" or "010.010.010.010").
         return System.Net.IPAddress.TryParse(normalized, out var parsed)
-               && parsed.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork;
+               && parsed.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork
+               && parsed.ToString() == normalized;
     }
 }
 
@@ -269,6 +271,7 @@ internal static class DnsTextKeys
     public const string N60 = "Quad9 (güvenlik)";
     public const string N61 = "Resolve-DnsName '";
     public const string N62 = "' -ErrorAction Stop";
+    public const string N63 = "$ErrorActionPreference='Stop'; ";
     public const string N68 = "$ErrorActionPreference='Stop'; $ad=Get-NetAdapter | Where-Object {$_.Status -eq 'Up' -and $_.InterfaceDescription -notmatch 'Virtual|Hyper-V|TAP|Tunnel|Borland'} | Select-Object -First 1; Set-DnsClientServerAddress -InterfaceIndex $ad.ifIndex -ServerAddresses ";
     public const string N69 = "; Write-Output 'OK|Name=";
     public const string N70 = "; Named DNS sunucuları uygulandı: ";

@@ -9,15 +9,14 @@ public sealed class StartupService : IStartupService
 {
     private const string RunKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
     private const string ApprovedKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\Run";
-    private const string Approved32Key = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\StartupApproved\Run32";
     public Task<IReadOnlyList<StartupAppEntry>> GetStartupAppsAsync(CancellationToken ct = default)
         => Task.Run(() =>
         {
             var result = new List<StartupAppEntry>();
             AddRegistryEntries(Registry.CurrentUser, "HKCU", RunKey, ApprovedKey, true, result, ct);
-            // Machine-wide entries read their approval state from the Run32 list and are marked as
-            // not toggleable.
-            AddRegistryEntries(Registry.LocalMachine, "HKLM", RunKey, Approved32Key, false, result, ct);
+            // Machine-wide entries read their approval state from the machine's StartupApproved\Run
+            // list and are marked as not toggleable.
+            AddRegistryEntries(Registry.LocalMachine, "HKLM", RunKey, ApprovedKey, false, result, ct);
             AddFolderEntries(Environment.GetFolderPath(Environment.SpecialFolder.Startup), "Startup folder", result, ct);
             AddFolderEntries(Environment.GetFolderPath(Environment.SpecialFolder.CommonStartup), "Common startup folder", result, ct);
             // Results from all four sources are merged and sorted by name, ignoring case.

@@ -177,8 +177,8 @@ public partial class ScanAndCleanerViewModel : ObservableObject
                 : $"Freed {FreedSoFarText} ({rep.FilesProcessed} / {rep.TotalFiles})";
         });
 
-        // There is no OperationCanceledException handler here, unlike in RunScanAsync. A cancelled
-        // clean propagates to the command after IsCleaning is reset.
+        // There is no OperationCanceledException handler here, unlike in RunScanAsync: a cancelled
+        // clean does not throw but returns a summary marked Cancelled.
         try
         {
             var summary = await _cleaning.CleanAsync(Categories, progress, _cts.Token);
