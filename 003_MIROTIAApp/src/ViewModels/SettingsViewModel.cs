@@ -4,6 +4,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using MIROTIA.Core.Enums;
 using MIROTIA.Core.Interfaces;
+using MIROTIA.Core.Models;
 
 namespace MIROTIA.App.ViewModels;
 
@@ -106,15 +107,9 @@ public partial class SettingsViewModel : ObservableObject
         // clearing it, and a kept value is saved trimmed.
         if (!string.IsNullOrWhiteSpace(UpdateManifestUrl)) s.UpdateManifestUrl = UpdateManifestUrl.Trim();
         if (!string.IsNullOrWhiteSpace(LicenseServerUrl)) s.LicenseServerUrl = LicenseServerUrl.Trim();
-        // When the process path is unavailable, an empty path is handed to the startup
-        // registration.
-        var exe = Environment.ProcessPath ?? string.Empty;
         // Startup, theme, language and interval take effect before the settings are written, so
         // they are already live if saving fails.
-        _tools.SetStartWithWindows(s.StartWithWindows, exe);
-        ThemeAndLocalizationManager.ApplyTheme(s.Theme);
-        ThemeAndLocalizationManager.ApplyLanguage(s.Language);
-        _hardware.UpdateInterval(s.FloatingMonitorIntervalMs);
+        ApplyLive(s);
         await _settings.SaveAsync(s);
         // The confirmation follows the language just saved, not the one shown before saving.
         SaveFeedback = s.Language == AppLanguage.Arabic ? "تم حفظ الإعدادات." : "Settings saved.";
@@ -127,11 +122,19 @@ public partial class SettingsViewModel : ObservableObject
         // Reloading after the reset makes the bound fields show the restored defaults; startup,
         // theme, language and interval are then applied from those defaults, as on save.
         ReloadFromCurrent();
-        _tools.SetStartWithWindows(_settings.Current.StartWithWindows, Environment.ProcessPath ?? string.Empty);
-        ThemeAndLocalizationManager.ApplyTheme(_settings.Current.Theme);
-        ThemeAndLocalizationManager.ApplyLanguage(_settings.Current.Language);
-        _hardware.UpdateInterval(_settings.Current.FloatingMonitorIntervalMs);
+        ApplyLive(_settings.Current);
         SaveFeedback = _settings.Current.Language == AppLanguage.Arabic ? "تمت استعادة الإعدادات الافتراضية." : "Restored defaults.";
+    }
+
+    private void ApplyLive(MirotiaSettings s)
+    {
+        // When the process path is unavailable, an empty path is handed to the startup
+        // registration.
+        var exe = Environment.ProcessPath ?? string.Empty;
+        _tools.SetStartWithWindows(s.StartWithWindows, exe);
+        ThemeAndLocalizationManager.ApplyTheme(s.Theme);
+        ThemeAndLocalizationManager.ApplyLanguage(s.Language);
+        _hardware.UpdateInterval(s.FloatingMonitorIntervalMs);
     }
 
     [RelayCommand]
