@@ -68,9 +68,10 @@ public static partial class PowerShellRunner
             if (!process.Start()) { return (false, "Could not start PowerShell."); }
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
-            // Cancellation stops the wait but does not kill the process; the resulting exception
-            // is reported as canceled.
-            await process.WaitForExitAsync(ct);
+            // Cancellation kills the process and its children and waits for them to end before
+            // the script file is deleted; the resulting exception is reported as canceled.
+            try { await process.WaitForExitAsync(ct); }
+            catch (OperationCanceledException) { process.Kill(true); process.WaitForExit(); throw; }
 
             var output2 = output.ToString().Trim();
             var error2 = error.ToString().Trim();

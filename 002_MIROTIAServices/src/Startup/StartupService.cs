@@ -74,7 +74,7 @@ public sealed class StartupService : IStartupService
                 });
             }
         }
-        catch { }
+        catch (Exception ex) when (ex is not OperationCanceledException) { }
     }
 
     private static void AddFolderEntries(string folder, string location, List<StartupAppEntry> result, CancellationToken ct)
@@ -102,7 +102,7 @@ public sealed class StartupService : IStartupService
                 });
             }
         }
-        catch { }
+        catch (Exception ex) when (ex is not OperationCanceledException) { }
     }
 
     private static bool IsEnabled(byte[]? status)

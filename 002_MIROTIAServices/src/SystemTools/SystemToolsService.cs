@@ -141,8 +141,10 @@ public sealed class SystemToolsService : ISystemToolsService
             try
             {
                 using var searcher = new ManagementObjectSearcher(ew.fp.Dq());
-                foreach (ManagementObject d in searcher.Get())
+                using var disks = searcher.Get();
+                foreach (ManagementObject d in disks)
                 {
+                    using var disk = d;
                     ct.ThrowIfCancellationRequested();
                     var model = d[ew.fp.DR()]?.ToString()?.Trim() ?? ew.fp.Dr();
                     var iface = d[ew.fp.DS()]?.ToString()?.Trim() ?? ew.fp.CZ();
@@ -153,7 +155,7 @@ public sealed class SystemToolsService : ISystemToolsService
                     sb.AppendLine(model + ew.fp.Dt() + iface + ew.fp.Dt() + FormatUtility.FormatBytes(size) + (string.IsNullOrWhiteSpace(serial) ? ew.fp.p() : ew.fp.ak() + serial + ew.fp.ag()));
                 }
             }
-            catch
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
             }
             return sb.Length > 0 ? sb.ToString().TrimEnd() : ew.fp.DU();
