@@ -19,8 +19,8 @@ public partial class RingGauge : UserControl
             new PropertyMetadata("0%"));
 
     /// <summary>
-    /// SubTextVisibility is a plain CLR property without change notification, so the binding reads
-    /// it once; the callback here only redraws the arc.
+    /// SubTextVisibility is a plain CLR property without change notification, so the callback
+    /// here refreshes its binding as well as redrawing the arc.
     /// </summary>
     public static readonly DependencyProperty SubTextProperty =
         DependencyProperty.Register(nameof(SubText), typeof(string), typeof(RingGauge),
@@ -132,7 +132,7 @@ public partial class RingGauge : UserControl
 
     private static void OnVisualChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
-        if (d is RingGauge g) g.RedrawArc();
+        if (d is RingGauge g) { g.RedrawArc(); g.SubLabelText.GetBindingExpression(VisibilityProperty)?.UpdateTarget(); }
     }
 
     private void RedrawArc()

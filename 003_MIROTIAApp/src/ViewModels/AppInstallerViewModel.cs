@@ -88,8 +88,10 @@ public partial class AppInstallerViewModel : ObservableObject
     [RelayCommand]
     private async Task CheckPackageManagerAsync()
     {
-        var installed = await _apps.IsPackageManagerInstalledAsync(CurrentSource);
-        PackageManagerBadge = $"{CurrentSource}: {(installed ? "Ready" : "Not Installed")}";
+        var source = CurrentSource;
+        var installed = await _apps.IsPackageManagerInstalledAsync(source);
+        // A check that finishes after a source switch leaves the badge to the new source's check.
+        if (source == CurrentSource) PackageManagerBadge = $"{source}: {(installed ? "Ready" : "Not Installed")}";
     }
 
     [RelayCommand]

@@ -31,7 +31,10 @@ public partial class HistoryViewModel : ObservableObject
     {
         // The date filter runs after this query, so at most 200 records are fetched and the date
         // range can only thin them further.
-        var items = await _history.GetCleaningHistoryAsync(SearchQuery, 200);
+        var query = SearchQuery;
+        var items = await _history.GetCleaningHistoryAsync(query, 200);
+        // A refresh whose search text has since changed leaves the list to the newer one.
+        if (query != SearchQuery) return;
 
         // Today starts at local midnight (in UTC, as the records are stored), while the 7 and 30
         // day options subtract days from the current moment, so they cut off at the current time of day.
@@ -73,8 +76,8 @@ public partial class HistoryViewModel : ObservableObject
 
     partial void OnSearchQueryChanged(string value)
     {
-        // This is fire-and-forget, so quick typing starts overlapping refreshes that all clear and
-        // refill Records.
+        // This is fire-and-forget, so quick typing starts overlapping refreshes; only one for the
+        // current text refills Records.
         _ = RefreshAsync();
     }
 

@@ -93,9 +93,7 @@ public partial class SettingsViewModel : ObservableObject
         s.CloseToTray = CloseToTray;
         s.Theme = (AppThemeMode)SelectedThemeIndex;
         s.Language = (AppLanguage)SelectedLanguageIndex;
-        // The floating monitor is always switched off on save, whatever its stored value, because
-        // this screen offers no control for it.
-        s.FloatingMonitorEnabled = false;
+        // The floating monitor keeps its stored value, as this screen offers no control for it.
         // The interval is kept within 500 to 5000 ms, so an entered 100 is stored as 500 and 9000
         // as 5000.
         s.FloatingMonitorIntervalMs = Math.Clamp(MonitorIntervalMs, 500, 5000);
