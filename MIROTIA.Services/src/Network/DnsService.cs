@@ -15,14 +15,14 @@ public sealed class DnsService : IDnsService
     // Hazır DNS sağlayıcıları; "auto" birincil sunucu taşımaz ve DHCP'ye döner.
     private static readonly IReadOnlyList<DnsPresetItem> s_presets =
     [
-        new DnsPresetItem { Id = "cloudflare", Name = DnsTextKeys.N14, ServersDisplay = DnsTextKeys.N15, Description = DnsTextKeys.N16, Primary = DnsTextKeys.N17, Secondary = DnsTextKeys.N18 },
-        new DnsPresetItem { Id = "google", Name = DnsTextKeys.N19, ServersDisplay = DnsTextKeys.N20, Description = DnsTextKeys.N21, Primary = DnsTextKeys.N22, Secondary = DnsTextKeys.N23 },
-        new DnsPresetItem { Id = "quad9", Name = DnsTextKeys.N24, ServersDisplay = DnsTextKeys.N26, Description = DnsTextKeys.N27, Primary = DnsTextKeys.N28, Secondary = DnsTextKeys.N29 },
-        new DnsPresetItem { Id = "adguard", Name = DnsTextKeys.N30, ServersDisplay = DnsTextKeys.N32, Description = DnsTextKeys.N33, Primary = DnsTextKeys.N34, Secondary = DnsTextKeys.N35 },
-        new DnsPresetItem { Id = "cloudflare-security", Name = DnsTextKeys.N36, ServersDisplay = DnsTextKeys.N37, Description = DnsTextKeys.N38, Primary = DnsTextKeys.N39, Secondary = DnsTextKeys.N40 },
-        new DnsPresetItem { Id = "cloudflare-family", Name = DnsTextKeys.N41, ServersDisplay = DnsTextKeys.N42, Description = DnsTextKeys.N43, Primary = DnsTextKeys.N44, Secondary = DnsTextKeys.N45 },
-        new DnsPresetItem { Id = "opendns", Name = DnsTextKeys.N46, ServersDisplay = DnsTextKeys.N47, Description = DnsTextKeys.N48, Primary = DnsTextKeys.N49, Secondary = DnsTextKeys.N50 },
-        new DnsPresetItem { Id = "auto", Name = DnsTextKeys.N51, ServersDisplay = DnsTextKeys.N52, Description = DnsTextKeys.N53, Primary = "", Secondary = "" },
+        new DnsPresetItem { Id = "cloudflare", Name = DnsTextKeys.CloudflareName, ServersDisplay = DnsTextKeys.CloudflareServers, Description = DnsTextKeys.CloudflareDescription, Primary = DnsTextKeys.CloudflarePrimary, Secondary = DnsTextKeys.CloudflareSecondary },
+        new DnsPresetItem { Id = "google", Name = DnsTextKeys.GoogleName, ServersDisplay = DnsTextKeys.GoogleServers, Description = DnsTextKeys.GoogleDescription, Primary = DnsTextKeys.GooglePrimary, Secondary = DnsTextKeys.GoogleSecondary },
+        new DnsPresetItem { Id = "quad9", Name = DnsTextKeys.Quad9Name, ServersDisplay = DnsTextKeys.Quad9Servers, Description = DnsTextKeys.Quad9Description, Primary = DnsTextKeys.Quad9Primary, Secondary = DnsTextKeys.Quad9Secondary },
+        new DnsPresetItem { Id = "adguard", Name = DnsTextKeys.AdGuardName, ServersDisplay = DnsTextKeys.AdGuardServers, Description = DnsTextKeys.AdGuardDescription, Primary = DnsTextKeys.AdGuardPrimary, Secondary = DnsTextKeys.AdGuardSecondary },
+        new DnsPresetItem { Id = "cloudflare-security", Name = DnsTextKeys.OpenDnsSecurityName, ServersDisplay = DnsTextKeys.OpenDnsSecurityServers, Description = DnsTextKeys.OpenDnsSecurityDescription, Primary = DnsTextKeys.OpenDnsSecurityPrimary, Secondary = DnsTextKeys.OpenDnsSecuritySecondary },
+        new DnsPresetItem { Id = "cloudflare-family", Name = DnsTextKeys.CloudflareFamilyName, ServersDisplay = DnsTextKeys.CloudflareFamilyServers, Description = DnsTextKeys.CloudflareFamilyDescription, Primary = DnsTextKeys.CloudflareFamilyPrimary, Secondary = DnsTextKeys.CloudflareFamilySecondary },
+        new DnsPresetItem { Id = "opendns", Name = DnsTextKeys.OpenDnsName, ServersDisplay = DnsTextKeys.OpenDnsServers, Description = DnsTextKeys.OpenDnsDescription, Primary = DnsTextKeys.OpenDnsPrimary, Secondary = DnsTextKeys.OpenDnsSecondary },
+        new DnsPresetItem { Id = "auto", Name = DnsTextKeys.AutoName, ServersDisplay = DnsTextKeys.AutoServers, Description = DnsTextKeys.AutoDescription, Primary = "", Secondary = "" },
     ];
 
     /// <summary>
@@ -34,13 +34,13 @@ public sealed class DnsService : IDnsService
     {
         // Etkin adaptörlerin IPv4 DNS sunucularını "ad|sunucular" satırları olarak okur.
         const string script =
-            DnsTextKeys.N0 +
-            DnsTextKeys.N1 +
-            DnsTextKeys.N2 +
-            DnsTextKeys.N3 +
-            DnsTextKeys.N4 +
-            DnsTextKeys.N5 +
-            DnsTextKeys.N6;
+            DnsTextKeys.IgnoreErrors +
+            DnsTextKeys.SelectActiveAdapter +
+            DnsTextKeys.ReadActiveAdapterDns +
+            DnsTextKeys.EndIfClearOutput +
+            DnsTextKeys.SelectActiveAdapters +
+            DnsTextKeys.AppendAdapterDnsLines +
+            DnsTextKeys.WriteOutput;
 
         var (ok, stdout) = await PowerShellRunner.RunAsync(script, ct: ct);
         var result = new List<DnsAdapterStatus>();
@@ -69,7 +69,7 @@ public sealed class DnsService : IDnsService
         // Matching is case-insensitive, so "Google" selects the "google" preset. An unknown or
         // null id returns the invalid-preset message.
         var preset = s_presets.FirstOrDefault(p => p.Id.Equals(presetId, StringComparison.OrdinalIgnoreCase));
-        if (preset is null) return (false, DnsTextKeys.N54);
+        if (preset is null) return (false, DnsTextKeys.InvalidPreset);
 
         // A preset with an empty Primary does not set any servers. It takes the reset path instead
         // of passing blank addresses on.
@@ -87,7 +87,7 @@ public sealed class DnsService : IDnsService
     public async Task<(bool Ok, string Output)> ApplyCustomDnsAsync(string primaryIp, string secondaryIp, CancellationToken ct = default)
     {
         if (!TryNormalizeIPv4(primaryIp, out var primary))
-            return (false, DnsTextKeys.N55);
+            return (false, DnsTextKeys.InvalidPrimary);
 
         // The primary is always first. The secondary is added only when it is non-blank, so a
         // custom setting may have just one server.
@@ -97,26 +97,26 @@ public sealed class DnsService : IDnsService
             // A secondary that is present but not valid IPv4 rejects the whole request. It is not
             // silently dropped.
             if (!TryNormalizeIPv4(secondaryIp, out var secondary))
-                return (false, DnsTextKeys.N56);
+                return (false, DnsTextKeys.InvalidSecondary);
             servers.Add(secondary);
         }
 
-        return await ApplyServersAsync(DnsTextKeys.N57, servers, ct);
+        return await ApplyServersAsync(DnsTextKeys.CustomName, servers, ct);
     }
 
     public async Task<(bool Ok, string Output)> ResetDnsAsync(CancellationToken ct = default)
     {
         // Runs under 'Stop' as the apply scripts do, so a refused reset fails the script.
         const string script =
-            DnsTextKeys.N63 +
-            DnsTextKeys.N11 +
-            DnsTextKeys.N12 +
-            DnsTextKeys.N13;
+            DnsTextKeys.StopOnErrors +
+            DnsTextKeys.SelectActiveAdapter +
+            DnsTextKeys.ResetActiveAdapter +
+            DnsTextKeys.FallBackToFirstAdapters;
         return await PowerShellRunner.RunAsync(script, ct: ct);
     }
 
     public Task<(bool Ok, string Output)> FlushDnsCacheAsync(CancellationToken ct = default) =>
-        PowerShellRunner.RunAsync(DnsTextKeys.N63 + DnsTextKeys.N10, ct: ct);
+        PowerShellRunner.RunAsync(DnsTextKeys.StopOnErrors + DnsTextKeys.ClearDnsCache, ct: ct);
 
     public async Task<IReadOnlyList<DnsPingResult>> PingPresetsAsync(CancellationToken ct = default)
     {
@@ -124,11 +124,11 @@ public sealed class DnsService : IDnsService
         // sonuçlar gecikmeye göre sıralanır.
         var presets = new[]
         {
-            (provider: DnsTextKeys.N59, server: DnsTextKeys.N17),
-            (provider: DnsTextKeys.N25, server: DnsTextKeys.N28),
-            (provider: DnsTextKeys.N14, server: DnsTextKeys.N44),
-            (provider: DnsTextKeys.N60, server: DnsTextKeys.N29),
-            (provider: DnsTextKeys.N46, server: DnsTextKeys.N49),
+            (provider: DnsTextKeys.CloudflarePingName, server: DnsTextKeys.CloudflarePrimary),
+            (provider: DnsTextKeys.Quad9PingName, server: DnsTextKeys.Quad9Primary),
+            (provider: DnsTextKeys.CloudflareName, server: DnsTextKeys.CloudflareFamilyPrimary),
+            (provider: DnsTextKeys.Quad9SecurityPingName, server: DnsTextKeys.Quad9Secondary),
+            (provider: DnsTextKeys.OpenDnsName, server: DnsTextKeys.OpenDnsPrimary),
         };
 
         var tasks = presets.Select(async tuple =>
@@ -174,22 +174,22 @@ public sealed class DnsService : IDnsService
         // Only letters, digits, '.' and '-' survive before the name is placed into the script
         // text. For example, "exa mple.com;x" becomes "example.comx". A null hostname falls back
         // to the default test name.
-        var clean = new string((hostname ?? DnsTextKeys.N58).Where(c => char.IsLetterOrDigit(c) || c == '.' || c == '-').ToArray());
+        var clean = new string((hostname ?? DnsTextKeys.DefaultLookupHost).Where(c => char.IsLetterOrDigit(c) || c == '.' || c == '-').ToArray());
         // If filtering removes every character, the default test name is used again, so the script
         // never gets an empty name.
-        if (string.IsNullOrWhiteSpace(clean)) clean = DnsTextKeys.N58;
+        if (string.IsNullOrWhiteSpace(clean)) clean = DnsTextKeys.DefaultLookupHost;
 
         var script =
-            DnsTextKeys.N61 + clean + DnsTextKeys.N62;
+            DnsTextKeys.ResolveNameStart + clean + DnsTextKeys.ResolveNameEnd;
         return PowerShellRunner.RunAsync(script, ct: ct);
     }
 
     private static Task<(bool Ok, string Output)> ApplyServersAsync(
-        string adapterName, IReadOnlyList<string> serverList, CancellationToken ct)
+        string presetName, IReadOnlyList<string> serverList, CancellationToken ct)
     {
-        var serverCsv = string.Join(DnsTextKeys.N7, serverList.Select(static s => DnsTextKeys.N31 + s + DnsTextKeys.N31));
+        var serverCsv = string.Join(DnsTextKeys.ServerListSeparator, serverList.Select(static s => DnsTextKeys.DoubleQuote + s + DnsTextKeys.DoubleQuote));
         var script =
-            DnsTextKeys.N68 + serverCsv + DnsTextKeys.N69 + adapterName + DnsTextKeys.N70 + string.Join(DnsTextKeys.N8, serverList) + DnsTextKeys.N9;
+            DnsTextKeys.SetActiveAdapterServers + serverCsv + DnsTextKeys.WriteAppliedName + presetName + DnsTextKeys.AppliedServersLabel + string.Join(DnsTextKeys.ServerDisplaySeparator, serverList) + DnsTextKeys.CloseQuote;
         return PowerShellRunner.RunAsync(script, ct: ct);
     }
 
@@ -208,71 +208,70 @@ public sealed class DnsService : IDnsService
 /// <summary>DnsService'in dizge sabitleri.</summary>
 internal static class DnsTextKeys
 {
-    public const string N0 = "$ErrorActionPreference='SilentlyContinue'; ";
-    public const string N1 = "$ad=Get-NetAdapter | Where-Object {$_.Status -eq 'Up' -and $_.InterfaceDescription -notmatch 'Virtual|Hyper-V|TAP|Tunnel|Borland'} | Select-Object -First 1; ";
-    public const string N2 = "if($ad){ $dns=(Get-DnsClientServerAddress -InterfaceIndex $ad.ifIndex -AddressFamily IPv4).ServerAddresses; ";
-    public const string N3 = "}; $out=''; ";
-    public const string N4 = "$all=Get-NetAdapter | Where-Object { $all -or ($_.Status -eq 'Up' -and $_.InterfaceDescription -notmatch 'Virtual|Hyper-V|TAP|Tunnel|Borland') }; ";
-    public const string N5 = "foreach($a in $all){ $dns=(Get-DnsClientServerAddress -InterfaceIndex $a.ifIndex -AddressFamily IPv4).ServerAddresses; if($dns){ $out+=$a.Name+'|'+($dns -join ',')+\"`n\" } }; ";
-    public const string N6 = "Write-Output $out";
-    public const string N7 = ",";
-    public const string N8 = ", ";
-    public const string N9 = "'";
-    public const string N10 = "Clear-DnsClientCache";
-    public const string N11 = "$ad=Get-NetAdapter | Where-Object {$_.Status -eq 'Up' -and $_.InterfaceDescription -notmatch 'Virtual|Hyper-V|TAP|Tunnel|Borland'} | Select-Object -First 1; ";
-    public const string N12 = "if($ad){ Set-DnsClientServerAddress -InterfaceIndex $ad.ifIndex -ResetServerAddresses; Write-Output 'DHCP_RESET' }";
-    public const string N13 = "if(-not $all){ $all=Get-NetAdapter | Select-Object -First 10 }; ";
-    public const string N14 = "Cloudflare";
-    public const string N15 = "1.1.1.1 / 1.0.0.1";
-    public const string N16 = "Hızlı, güvenilir, Türkiye'ye yakın ağ gecikmesi düşük çözücü";
-    public const string N17 = "1.1.1.1";
-    public const string N18 = "1.0.0.1";
-    public const string N19 = "Google";
-    public const string N20 = "8.8.8.8 / 8.8.4.4";
-    public const string N21 = "Yaygın, dünya geneli yüksek hız, her düğümde nadiren bozulan çözücü";
-    public const string N22 = "8.8.8.8";
-    public const string N23 = "8.8.4.4";
-    public const string N24 = "Quad9";
-    public const string N25 = "Quad9 (CDN güvenlik)";
-    public const string N26 = "9.9.9.9 / 149.112.112.112";
-    public const string N27 = "Kötü amaçlı alan adlarını otomatik blolayar; bilinen siber tehdit karşıtı CDN";
-    public const string N28 = "9.9.9.9";
-    public const string N29 = "149.112.112.112";
-    public const string N30 = "AdGuard";
-    public const string N31 = "\"";
-    public const string N32 = "94.140.14.14 / 94.140.15.15";
-    public const string N33 = "Reklam ve izleyici alan adlarını DNS seviyesinde engeller; internetsiz onarım için düşük gecikm";
-    public const string N34 = "94.140.14.14";
-    public const string N35 = "94.140.15.15";
-    public const string N36 = "OpenDNS Security";
-    public const string N37 = "208.67.222.222 / 208.67.220.220";
-    public const string N38 = "Bilinmiş kötü amaçlı istem makine alan adları ile phishing siteleri engeller";
-    public const string N39 = "208.67.222.222";
-    public const string N40 = "208.67.220.220";
-    public const string N41 = "Cloudflare Family";
-    public const string N42 = "1.1.1.2 / 1.0.0.2";
-    public const string N43 = "Cloudflare alan adı ailesi sürümü: uygunsuz içerikten korur, ayrı engelleyici yapılandırmasn";
-    public const string N44 = "1.1.1.2";
-    public const string N45 = "1.0.0.2";
-    public const string N46 = "OpenDNS";
-    public const string N47 = "208.67.222.222 / 208.67.220.220";
-    public const string N48 = "OpenDNS Ailesi filtreleme: uygunsuz sitelerin yüklenmesini otomatik engeller";
-    public const string N49 = "208.67.222.222";
-    public const string N50 = "208.67.220.220";
-    public const string N51 = "Otomatik (DHCP)";
-    public const string N52 = "Router / ISP DNS'i kullan";
-    public const string N53 = "ARAKIL DNS'i kaldır; PC, router'ın verdiği DNS'i alır";
-    public const string N54 = "Geçersiz DNS ön ayarı";
-    public const string N55 = "Geçersiz DNS sunucusu (birincil). Aralarında boşluk olmayan IPv4 olmalı, örn. 1.1.1.1";
-    public const string N56 = "Geçersiz DNS sunucusu (ikincil). Aralarında boşluk olmayan IPv4 olmalı, örn. 8.8.8.8";
-    public const string N57 = "Özel";
-    public const string N58 = "lookup-test.example";
-    public const string N59 = "Cloudflare DNS";
-    public const string N60 = "Quad9 (güvenlik)";
-    public const string N61 = "Resolve-DnsName '";
-    public const string N62 = "' -ErrorAction Stop";
-    public const string N63 = "$ErrorActionPreference='Stop'; ";
-    public const string N68 = "$ErrorActionPreference='Stop'; $ad=Get-NetAdapter | Where-Object {$_.Status -eq 'Up' -and $_.InterfaceDescription -notmatch 'Virtual|Hyper-V|TAP|Tunnel|Borland'} | Select-Object -First 1; Set-DnsClientServerAddress -InterfaceIndex $ad.ifIndex -ServerAddresses ";
-    public const string N69 = "; Write-Output 'OK|Name=";
-    public const string N70 = "; Named DNS sunucuları uygulandı: ";
+    public const string IgnoreErrors = "$ErrorActionPreference='SilentlyContinue'; ";
+    public const string SelectActiveAdapter = "$ad=Get-NetAdapter | Where-Object {$_.Status -eq 'Up' -and $_.InterfaceDescription -notmatch 'Virtual|Hyper-V|TAP|Tunnel|Borland'} | Select-Object -First 1; ";
+    public const string ReadActiveAdapterDns = "if($ad){ $dns=(Get-DnsClientServerAddress -InterfaceIndex $ad.ifIndex -AddressFamily IPv4).ServerAddresses; ";
+    public const string EndIfClearOutput = "}; $out=''; ";
+    public const string SelectActiveAdapters = "$all=Get-NetAdapter | Where-Object { $all -or ($_.Status -eq 'Up' -and $_.InterfaceDescription -notmatch 'Virtual|Hyper-V|TAP|Tunnel|Borland') }; ";
+    public const string AppendAdapterDnsLines = "foreach($a in $all){ $dns=(Get-DnsClientServerAddress -InterfaceIndex $a.ifIndex -AddressFamily IPv4).ServerAddresses; if($dns){ $out+=$a.Name+'|'+($dns -join ',')+\"`n\" } }; ";
+    public const string WriteOutput = "Write-Output $out";
+    public const string ServerListSeparator = ",";
+    public const string ServerDisplaySeparator = ", ";
+    public const string CloseQuote = "'";
+    public const string ClearDnsCache = "Clear-DnsClientCache";
+    public const string ResetActiveAdapter = "if($ad){ Set-DnsClientServerAddress -InterfaceIndex $ad.ifIndex -ResetServerAddresses; Write-Output 'DHCP_RESET' }";
+    public const string FallBackToFirstAdapters = "if(-not $all){ $all=Get-NetAdapter | Select-Object -First 10 }; ";
+    public const string CloudflareName = "Cloudflare";
+    public const string CloudflareServers = "1.1.1.1 / 1.0.0.1";
+    public const string CloudflareDescription = "Hızlı, güvenilir, Türkiye'ye yakın ağ gecikmesi düşük çözücü";
+    public const string CloudflarePrimary = "1.1.1.1";
+    public const string CloudflareSecondary = "1.0.0.1";
+    public const string GoogleName = "Google";
+    public const string GoogleServers = "8.8.8.8 / 8.8.4.4";
+    public const string GoogleDescription = "Yaygın, dünya geneli yüksek hız, her düğümde nadiren bozulan çözücü";
+    public const string GooglePrimary = "8.8.8.8";
+    public const string GoogleSecondary = "8.8.4.4";
+    public const string Quad9Name = "Quad9";
+    public const string Quad9PingName = "Quad9 (CDN güvenlik)";
+    public const string Quad9Servers = "9.9.9.9 / 149.112.112.112";
+    public const string Quad9Description = "Kötü amaçlı alan adlarını otomatik blolayar; bilinen siber tehdit karşıtı CDN";
+    public const string Quad9Primary = "9.9.9.9";
+    public const string Quad9Secondary = "149.112.112.112";
+    public const string AdGuardName = "AdGuard";
+    public const string DoubleQuote = "\"";
+    public const string AdGuardServers = "94.140.14.14 / 94.140.15.15";
+    public const string AdGuardDescription = "Reklam ve izleyici alan adlarını DNS seviyesinde engeller; internetsiz onarım için düşük gecikm";
+    public const string AdGuardPrimary = "94.140.14.14";
+    public const string AdGuardSecondary = "94.140.15.15";
+    public const string OpenDnsSecurityName = "OpenDNS Security";
+    public const string OpenDnsSecurityServers = "208.67.222.222 / 208.67.220.220";
+    public const string OpenDnsSecurityDescription = "Bilinmiş kötü amaçlı istem makine alan adları ile phishing siteleri engeller";
+    public const string OpenDnsSecurityPrimary = "208.67.222.222";
+    public const string OpenDnsSecuritySecondary = "208.67.220.220";
+    public const string CloudflareFamilyName = "Cloudflare Family";
+    public const string CloudflareFamilyServers = "1.1.1.2 / 1.0.0.2";
+    public const string CloudflareFamilyDescription = "Cloudflare alan adı ailesi sürümü: uygunsuz içerikten korur, ayrı engelleyici yapılandırmasn";
+    public const string CloudflareFamilyPrimary = "1.1.1.2";
+    public const string CloudflareFamilySecondary = "1.0.0.2";
+    public const string OpenDnsName = "OpenDNS";
+    public const string OpenDnsServers = "208.67.222.222 / 208.67.220.220";
+    public const string OpenDnsDescription = "OpenDNS Ailesi filtreleme: uygunsuz sitelerin yüklenmesini otomatik engeller";
+    public const string OpenDnsPrimary = "208.67.222.222";
+    public const string OpenDnsSecondary = "208.67.220.220";
+    public const string AutoName = "Otomatik (DHCP)";
+    public const string AutoServers = "Router / ISP DNS'i kullan";
+    public const string AutoDescription = "ARAKIL DNS'i kaldır; PC, router'ın verdiği DNS'i alır";
+    public const string InvalidPreset = "Geçersiz DNS ön ayarı";
+    public const string InvalidPrimary = "Geçersiz DNS sunucusu (birincil). Aralarında boşluk olmayan IPv4 olmalı, örn. 1.1.1.1";
+    public const string InvalidSecondary = "Geçersiz DNS sunucusu (ikincil). Aralarında boşluk olmayan IPv4 olmalı, örn. 8.8.8.8";
+    public const string CustomName = "Özel";
+    public const string DefaultLookupHost = "lookup-test.example";
+    public const string CloudflarePingName = "Cloudflare DNS";
+    public const string Quad9SecurityPingName = "Quad9 (güvenlik)";
+    public const string ResolveNameStart = "Resolve-DnsName '";
+    public const string ResolveNameEnd = "' -ErrorAction Stop";
+    public const string StopOnErrors = "$ErrorActionPreference='Stop'; ";
+    public const string SetActiveAdapterServers = "$ErrorActionPreference='Stop'; $ad=Get-NetAdapter | Where-Object {$_.Status -eq 'Up' -and $_.InterfaceDescription -notmatch 'Virtual|Hyper-V|TAP|Tunnel|Borland'} | Select-Object -First 1; Set-DnsClientServerAddress -InterfaceIndex $ad.ifIndex -ServerAddresses ";
+    public const string WriteAppliedName = "; Write-Output 'OK|Name=";
+    public const string AppliedServersLabel = "; Named DNS sunucuları uygulandı: ";
 }
