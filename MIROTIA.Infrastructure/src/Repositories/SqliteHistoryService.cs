@@ -35,17 +35,17 @@ public sealed class SqliteHistoryService : IHistoryService
         await connection.OpenAsync();
 
         await using var command = connection.CreateCommand();
-        command.CommandText = StringTable.GetString7();
-        command.Parameters.AddWithValue(StringTable.GetString8(), summary.CompletedAtUtc.ToString(StringTable.GetString9()));
-        command.Parameters.AddWithValue(StringTable.GetString10(), summary.OperationType);
+        command.CommandText = StringTable.InsertCleaningRecordSql();
+        command.Parameters.AddWithValue(StringTable.TimestampParameter(), summary.CompletedAtUtc.ToString(StringTable.RoundTripDateFormat()));
+        command.Parameters.AddWithValue(StringTable.OperationParameter(), summary.OperationType);
         // Categories and notes are flattened into single text columns with the shown separators;
         // an empty collection stores an empty string.
-        command.Parameters.AddWithValue(StringTable.GetString11(), string.Join(StringTable.GetString12(), summary.CategoriesProcessed));
-        command.Parameters.AddWithValue(StringTable.GetString13(), summary.RemovedFilesCount);
-        command.Parameters.AddWithValue(StringTable.GetString14(), summary.FreedBytes);
-        command.Parameters.AddWithValue(StringTable.GetString15(), summary.FailedOperationsCount);
-        command.Parameters.AddWithValue(StringTable.GetString16(), summary.Status);
-        command.Parameters.AddWithValue(StringTable.GetString17(), string.Join(StringTable.GetString18(), summary.Notes));
+        command.Parameters.AddWithValue(StringTable.CategoriesParameter(), string.Join(StringTable.CategorySeparator(), summary.CategoriesProcessed));
+        command.Parameters.AddWithValue(StringTable.RemovedParameter(), summary.RemovedFilesCount);
+        command.Parameters.AddWithValue(StringTable.FreedParameter(), summary.FreedBytes);
+        command.Parameters.AddWithValue(StringTable.FailedParameter(), summary.FailedOperationsCount);
+        command.Parameters.AddWithValue(StringTable.StatusParameter(), summary.Status);
+        command.Parameters.AddWithValue(StringTable.DetailsParameter(), string.Join(StringTable.NoteSeparator(), summary.Notes));
 
         await command.ExecuteNonQueryAsync();
     }
@@ -61,19 +61,19 @@ public sealed class SqliteHistoryService : IHistoryService
         await using var command = connection.CreateCommand();
         if (string.IsNullOrWhiteSpace(search))
         {
-            command.CommandText = StringTable.GetString20();
+            command.CommandText = StringTable.SelectRecentSql();
         }
         else
         {
-            command.CommandText = StringTable.GetString21();
+            command.CommandText = StringTable.SearchRecentSql();
             // The trimmed search text is wrapped on both sides by the same table string before
             // binding, so the pattern is passed as a parameter rather than spliced into SQL.
-            command.Parameters.AddWithValue(StringTable.GetString22(), StringTable.GetString23() + search.Trim() + StringTable.GetString23());
+            command.Parameters.AddWithValue(StringTable.SearchParameter(), StringTable.LikeWildcard() + search.Trim() + StringTable.LikeWildcard());
         }
 
         // The limit is bound for both query variants, so each command text must declare this
         // parameter.
-        command.Parameters.AddWithValue(StringTable.GetString24(), limit);
+        command.Parameters.AddWithValue(StringTable.LimitParameter(), limit);
 
         await using var reader = await command.ExecuteReaderAsync();
         while (await reader.ReadAsync())
@@ -103,7 +103,7 @@ public sealed class SqliteHistoryService : IHistoryService
         await connection.OpenAsync();
 
         await using var command = connection.CreateCommand();
-        command.CommandText = StringTable.GetString19();
+        command.CommandText = StringTable.DeleteAllSql();
         await command.ExecuteNonQueryAsync();
     }
 }
