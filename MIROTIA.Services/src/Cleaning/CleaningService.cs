@@ -26,29 +26,29 @@ public sealed class CleaningService : ICleaningService
         var definitions = new List<(string Id, string NameKey, string DescKey, string Path, SafetyLevel Safety, Func<CancellationToken, (long Count, long Size, List<string> Files)> Enumerator)>
         {
             ("UserTp", "UserTempFolder", "UserTempDesc", UserTempDir, SafetyLevel.Safe,
-                _ => CleaningService.AnalyzeFilesAndCollect(UserTempDir, "*", _)),
+                token => AnalyzeFilesAndCollect(UserTempDir, "*", token)),
 
             ("WindowsTp", "WindowsSystemTemp", "WindowsTempDesc", WindowsTempDir, SafetyLevel.Safe,
-                _ => CleaningService.AnalyzeFilesAndCollect(WindowsTempDir, "*", _)),
+                token => AnalyzeFilesAndCollect(WindowsTempDir, "*", token)),
 
             ("ExplCache", "WinExplThumbCache", "ExplCacheDesc", ExplorerCacheDir, SafetyLevel.Safe,
-                _ => CleaningService.AnalyzeFilesAndCollect(ExplorerCacheDir, "*.db", _)),
+                token => AnalyzeFilesAndCollect(ExplorerCacheDir, "*.db", token)),
 
             ("CrashDumps", "SysCrashMemDumps", "CrashDumpDesc", CrashDumpsDir, SafetyLevel.Safe,
-                _ => CleaningService.AnalyzeFilesAndCollect(CrashDumpsDir, "*", _)),
+                token => AnalyzeFilesAndCollect(CrashDumpsDir, "*", token)),
 
             ("Recycle", "WasteSafeDelFolder", "RecycleDesc", "Shell Recycle Bin Root", SafetyLevel.Cautious,
-                _ => CleaningService.AnalyzeRecycleBin())
+                _ => AnalyzeRecycleBin())
         };
 
         if (deepScan)
         {
             // Browser Cache Candidates (Cautious)
             definitions.Add(("EdgeCache", "MsEdgeBrowserCache", "EdgeCacheDesc", EdgeCacheDir, SafetyLevel.Cautious,
-                _ => CleaningService.AnalyzeFilesAndCollect(EdgeCacheDir, "*", _)));
+                token => AnalyzeFilesAndCollect(EdgeCacheDir, "*", token)));
 
             definitions.Add(("ChromeCache", "GoogleChromeCache", "EdgeCacheDesc", ChromeCacheDir, SafetyLevel.Cautious,
-                _ => CleaningService.AnalyzeFilesAndCollect(ChromeCacheDir, "*", _)));
+                token => AnalyzeFilesAndCollect(ChromeCacheDir, "*", token)));
         }
 
         var scannedItems = new List<JunkCategoryItem>();
@@ -145,7 +145,7 @@ public sealed class CleaningService : ICleaningService
 
                 // No token goes to this Task.Run, so a cancel landing here does not throw; the
                 // next category's check records it.
-                var (success, freedBytes) = await Task.Run(() => CleaningService.EmptyRecycleBin(cat.EstimatedBytes));
+                var (success, freedBytes) = await Task.Run(() => EmptyRecycleBin(cat.EstimatedBytes));
                 // An already-empty bin counts as success but credits no bytes.
                 if (success)
                 {

@@ -73,17 +73,17 @@ public static partial class PowerShellRunner
             try { await process.WaitForExitAsync(ct); }
             catch (OperationCanceledException) { process.Kill(true); process.WaitForExit(); throw; }
 
-            var output2 = output.ToString().Trim();
-            var error2 = error.ToString().Trim();
+            var outputText = output.ToString().Trim();
+            var errorText = error.ToString().Trim();
 
             if (process.ExitCode == 0)
             {
-                return (true, string.IsNullOrEmpty(output2) ? "PowerShell command completed." : output2);
+                return (true, string.IsNullOrEmpty(outputText) ? "PowerShell command completed." : outputText);
             }
 
             // On failure, stderr is preferred; stdout is used only when stderr is empty, then the
             // exit code.
-            var message = string.IsNullOrEmpty(error2) ? output2 : error2;
+            var message = string.IsNullOrEmpty(errorText) ? outputText : errorText;
             return (false, string.IsNullOrEmpty(message) ? $"PowerShell exited with code {process.ExitCode}." : message);
         }
         catch (OperationCanceledException)

@@ -56,7 +56,7 @@ public sealed class StorageService : IStorageService
             {
                 ct.ThrowIfCancellationRequested();
                 var current = stack.Pop();
-                var folderName = System.IO.Path.GetFileName(current);
+                var folderName = Path.GetFileName(current);
                 // Folders with these names are skipped entirely, including everything beneath
                 // them, and so is the root if its own name matches.
                 if (folderName.Equals(ew.fp.di(), StringComparison.OrdinalIgnoreCase)

@@ -151,7 +151,7 @@ public sealed class SystemToolsService : ISystemToolsService
                     var serial = d[ew.fp.Ds()]?.ToString()?.Trim() ?? ew.fp.p();
                     // A missing size is treated as zero so the line is still printed rather than
                     // skipped.
-                    var size = (ulong)(d[ew.fp.DT()] != null ? Convert.ToUInt64(d[ew.fp.DT()]!) : 0UL);
+                    var size = d[ew.fp.DT()] != null ? Convert.ToUInt64(d[ew.fp.DT()]!) : 0UL;
                     sb.AppendLine(model + ew.fp.Dt() + iface + ew.fp.Dt() + FormatUtility.FormatBytes(size) + (string.IsNullOrWhiteSpace(serial) ? ew.fp.p() : ew.fp.ak() + serial + ew.fp.ag()));
                 }
             }

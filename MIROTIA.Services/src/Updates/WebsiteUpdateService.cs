@@ -53,8 +53,8 @@ public sealed class WebsiteUpdateService : IUpdateService
             return new UpdateCheckResult { CurrentVersion = current, LatestVersion = current, CheckFailed = true, ErrorMessage = "Update server is not configured." };
         try
         {
-            var url = manifestUrl.Contains('?') ? "&" : "?";
-            var fetchUrl = $"{manifestUrl}{url}t={DateTimeOffset.UtcNow.ToUnixTimeSeconds()}";
+            var separator = manifestUrl.Contains('?') ? "&" : "?";
+            var fetchUrl = $"{manifestUrl}{separator}t={DateTimeOffset.UtcNow.ToUnixTimeSeconds()}";
             var json = await Http.GetStringAsync(fetchUrl, ct);
             var m = JsonSerializer.Deserialize<UpdateManifest>(json, Json);
             if (m is null || string.IsNullOrWhiteSpace(m.LatestVersion))
@@ -73,7 +73,6 @@ public sealed class WebsiteUpdateService : IUpdateService
         IProgress<UpdateDownloadProgress>? progress = null,
         CancellationToken ct = default)
     {
-        string? tmp = null;
         if (!Uri.TryCreate(downloadUrl, UriKind.Absolute, out var packageUri) || packageUri.Scheme != Uri.UriSchemeHttps)
             return (false, string.Empty, "The update package URL is not secure.");
 
@@ -82,7 +81,7 @@ public sealed class WebsiteUpdateService : IUpdateService
         var fileName = Path.GetFileName(packageUri.LocalPath);
         if (string.IsNullOrWhiteSpace(fileName) || (!fileName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) && !fileName.EndsWith(".msi", StringComparison.OrdinalIgnoreCase)))
             fileName = "MIROTIA-12-Setup.exe";
-        tmp = Path.Combine(dir, fileName);
+        var tmp = Path.Combine(dir, fileName);
         try
         {
             using var client = new HttpClient { Timeout = TimeSpan.FromMinutes(10) };
