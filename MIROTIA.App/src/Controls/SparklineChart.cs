@@ -107,7 +107,7 @@ public partial class SparklineChart : UserControl
     {
         if (series == null) return;
         // Copied once so the sequence is enumerated a single time and can be indexed and counted.
-        var samples = System.Linq.Enumerable.ToList(series);
+        var samples = series.ToList();
         // A line needs two points; empty or single-sample series draw nothing.
         if (samples.Count < 2) return;
 

@@ -86,7 +86,7 @@ public partial class DebloatViewModel : ObservableObject
 
         try
         {
-            var (ok, fail, summary) = await _apps.UninstallInstalledAppsAsync(selected, progress);
+            var (_, _, summary) = await _apps.UninstallInstalledAppsAsync(selected, progress);
             // IsLoading is cleared first, or the reload's own guard would drop it; the summary is
             // set after the reload so its count text does not replace it.
             IsLoading = false;

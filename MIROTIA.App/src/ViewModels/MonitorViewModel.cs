@@ -54,7 +54,7 @@ public partial class MonitorViewModel : ObservableObject
     {
         // The list is cleared only after the await completes, so the previous drives stay visible
         // while the new list loads.
-        var drives = await _storage.GetDrivesAsync(default(CancellationToken));
+        var drives = await _storage.GetDrivesAsync();
         Drives.Clear();
         foreach (var d in drives)
             Drives.Add(d);

@@ -8,12 +8,12 @@ using MIROTIA.Core.Models;
 
 namespace MIROTIA.App.ViewModels;
 
+/// <summary>
+/// Surfaces memory, processor and power plan figures plus the heaviest processes, and switches
+/// the active power plan.
+/// </summary>
 public partial class OptimizerViewModel : ObservableObject
 {
-    /// <summary>
-    /// Surfaces memory, processor and power plan figures plus the heaviest processes, and switches
-    /// the active power plan.
-    /// </summary>
     private readonly IOptimizationService _optimizer;
     private readonly IHardwareMonitorService _hardware;
 
@@ -52,8 +52,7 @@ public partial class OptimizerViewModel : ObservableObject
             MemorySummary = $"Used: {FormatUtility.FormatBytes(snap.UsedRamBytes)} / {FormatUtility.FormatBytes(snap.TotalRamBytes)} ({snap.RamUsagePercent:0.#}%) — Available: {FormatUtility.FormatBytes(snap.AvailableRamBytes)}";
             CpuSummary = $"{snap.CpuName} — Usage: {snap.CpuUsagePercent:0.#}% ({snap.CpuCores} Cores / {snap.CpuThreads} Threads)";
 
-            string powerPlan = await _optimizer.GetActivePowerPlanNameAsync();
-            ActivePowerPlan = powerPlan;
+            ActivePowerPlan = await _optimizer.GetActivePowerPlanNameAsync();
 
             // The list is cleared only after the fetch completes, so it stays populated while the
             // query runs.
@@ -77,8 +76,7 @@ public partial class OptimizerViewModel : ObservableObject
         PowerFeedback = msg;
         if (ok)
         {
-            string updatedPlan = await _optimizer.GetActivePowerPlanNameAsync();
-            ActivePowerPlan = updatedPlan;
+            ActivePowerPlan = await _optimizer.GetActivePowerPlanNameAsync();
         }
     }
 }

@@ -239,7 +239,7 @@ public partial class ScanAndCleanerViewModel : ObservableObject
     /// </summary>
     private void RefreshCategoriesUi()
     {
-        var list = new System.Collections.Generic.List<JunkCategoryItem>(Categories);
+        var list = new List<JunkCategoryItem>(Categories);
         Categories.Clear();
         foreach (var i in list)
             Categories.Add(i);

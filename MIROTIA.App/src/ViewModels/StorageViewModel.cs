@@ -40,7 +40,7 @@ public partial class StorageViewModel : ObservableObject
     [RelayCommand]
     public async Task RefreshDrivesAsync()
     {
-        var drives = await _storage.GetDrivesAsync(default);
+        var drives = await _storage.GetDrivesAsync();
         Drives.Clear();
         DriveRoots.Clear();
         foreach (var d in drives)

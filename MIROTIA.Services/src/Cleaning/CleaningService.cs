@@ -37,7 +37,7 @@ public sealed class CleaningService : ICleaningService
             ("CrashDumps", "SysCrashMemDumps", "CrashDumpDesc", CrashDumpsDir, SafetyLevel.Safe,
                 token => AnalyzeFilesAndCollect(CrashDumpsDir, "*", token)),
 
-            ("Recycle", "WasteSafeDelFolder", "RecycleDesc", "Shell Recycle Bin Root", SafetyLevel.Cautious,
+            ("Recycle", "RecycleBin", "RecycleDesc", "Shell Recycle Bin Root", SafetyLevel.Cautious,
                 _ => AnalyzeRecycleBin())
         };
 
